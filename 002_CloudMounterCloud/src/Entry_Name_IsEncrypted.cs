@@ -1,0 +1,29 @@
+namespace CloudMounter.Cloud;
+
+public static class Entry_Name_IsEncrypted
+{
+    /// <summary>
+    /// Null means unknown extension, so callers cannot treat it as unencrypted; comparison is
+    /// case-sensitive.
+    /// </summary>
+    public static bool? GetEncryption(this Entry.Name name)
+    {
+        // This older extension marks files as unencrypted.
+        if (name.ext == ".mountencr")
+        {
+            return false;
+        }
+        
+        if (name.ext == ".mountencr2")
+        {
+            return true;
+        }
+
+        if (name.ext == ".cmenc3")
+        {
+            return true;
+        }
+
+        return null;
+    }
+}

@@ -45,10 +45,11 @@ namespace CloudMounter.Cloud.Local
         public Entry Get(string id)
         {
             // Any path that is not an existing directory is treated as a file; for a path that
-            // does not exist at all, reading the length in ToFile throws FileNotFoundException.
+            // does not exist at all, reading the length in ToFile fails with Error.NotFound.
             if (!System.IO.Directory.Exists(id))
             {
-                return new FileInfo(id).ToFile();
+                try { return new FileInfo(id).ToFile(); }
+                catch (FileNotFoundException e) { throw new Error.NotFound(e); }
             }
 
             return new DirectoryInfo(id).ToDirectory();
@@ -88,7 +89,7 @@ namespace CloudMounter.Cloud.Local
             }
         }
 
-        public Entry Move(Entry source, Directory destination, string name, bool replace)
+        public Entry Move(Directory sourceParent, Entry source, Directory destination, string name, bool replace)
         {
             var destPath = Path.Combine(destination.Id, name);
             // A local function lets the try below map not-found errors from both branches in one
@@ -225,6 +226,7 @@ namespace CloudMounter.Cloud.Local
         {
             // OpenWrite keeps existing bytes, so SetLength first trims or extends the file to the
             // new size; this needs a content stream that reports Length.
+            if (meta.ToInfo().IsReadOnly) throw new Error.Entry.IsReadonly(meta, nameof(SetFileContentAsync));
             using var file = System.IO.File.OpenWrite(meta.Id);
             file.SetLength(content.Length);
             await content.CopyToAsync(file, cancellationToken).ConfigureAwait(false);

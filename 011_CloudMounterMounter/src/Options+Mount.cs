@@ -115,6 +115,8 @@ namespace CloudMounter.Mounter
             bool writeProtected,
             IUserNotifier userNotifier
         ) {
+            // Without the dokan library the mount ends here, before any native call.
+            DokanDriver.EnsureLibraryLoadable(typeof(DokanNet.Dokan).Assembly);
             // Resolved by Operations once the drive is up, or faulted from the catch below, so the
             // caller's await always ends.
             var mountCompletion = new TaskCompletionSource<DriveImpl>();

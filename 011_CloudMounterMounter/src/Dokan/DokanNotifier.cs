@@ -5,6 +5,8 @@ namespace CloudMounter.Mounter.Dokan
 {
     internal sealed partial class DokanNotifier : IDokanNotifier
     {
+        private readonly DokanInstance instance;
+
         public DokanNotifier(DokanInstance instance)
         {
             this.instance = instance;

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace CloudMounter.Mounter.Dokan {
     public partial struct FileInfo : IFileInfo {
+        private readonly IDokanFileInfo info;
 
         public FileInfo(IDokanFileInfo info) => this.info = info;
 

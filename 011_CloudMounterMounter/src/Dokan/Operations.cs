@@ -13,6 +13,7 @@ using FileShare = System.IO.FileShare;
 using FileMode = System.IO.FileMode;
 using CloudMounter.Cloud;
 using CloudMounter.Mounter.Dokan.Context;
+using CloudMounter.Mounter.Dokan2041;
 using log4net;
 using log4net.Core;
 using System.IO;
@@ -24,6 +25,7 @@ namespace CloudMounter.Mounter.Dokan
 
     internal sealed partial class Operations : IDokanOperations
     {
+        private static readonly ILog log = LogManager.GetLogger("dokan");
         private readonly ConcurrentDictionary<long, OpenFileContext> OpenHandles = new ConcurrentDictionary<long, OpenFileContext>();
         private readonly ContextFactory contextFactory = new ContextFactory();
         private readonly DriveImpl impl;
@@ -176,7 +178,7 @@ namespace CloudMounter.Mounter.Dokan
                 NtStatus OpenFile(CloudMounter.Cloud.File fileMeta)
                 {
                     var file = impl.OpenFile(path);
-                    var context = contextFactory.OpenFile(file, fileMeta);
+                    var context = contextFactory.OpenFile(file);
                     var openedPreviously = OpenHandles.ContainsKey(context.Id);
                     bool wasEmpty;
 

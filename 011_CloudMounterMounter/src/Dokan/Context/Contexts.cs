@@ -15,7 +15,7 @@ internal class Context<T>(long id, T value) : Context(id)
 
 internal class OpenFileContext(long id, IFile cachedFile) : Context(id), IFileOpenHandle
 {
-    public IFile CachedFile { get; } = cachedFile;
+    public IFile CachedFile { get; set; } = cachedFile;
 
     public int CompareTo(object? obj)
     {

@@ -394,9 +394,11 @@ namespace CloudMounter.Mounter
             => Task.Run(async () =>
             {
                 var (dir, verifier) = EncryptedFolder(path);
-                unlocked[Normalize(path)] = (KeyOf(verifier, password), verifier.Names);
+                var folder = Normalize(path);
+                var key = KeyOf(verifier, password);
+                unlocked[folder] = (key, verifier.Names);
                 var children = cloud.GetChildren(dir).ToList();
-                var shown = Show(children, Normalize(path)).ToList();
+                var shown = Show(children, folder).ToList();
                 var stored = children.OfType<File>().Where(f => f.name.GetEncryption() == true).ToList();
                 for (int i = 0; i < stored.Count; i++)
                 {
@@ -404,13 +406,13 @@ namespace CloudMounter.Mounter
                     var content = new MemoryStream();
                     await cloud.GetFileContentAsync(stored[i], content, ct).ConfigureAwait(false);
                     var name = shown.First(e => e.Id == stored[i].Id).GetName();
-                    var plain = new MemoryStream(Cipher.Decrypt(unlocked[Normalize(path)].Key, content.ToArray()));
+                    var plain = new MemoryStream(Cipher.Decrypt(key, content.ToArray()));
                     await cloud.NewFileAsync(dir, name, plain, ct).ConfigureAwait(false);
                     cloud.Remove(stored[i]);
                     progress?.Report(new Progress(i + 1, stored.Count));
                 }
                 cloud.Remove(children.First(c => c.GetName() == KEY_FILE));
-                unlocked.TryRemove(Normalize(path), out _);
+                unlocked.TryRemove(folder, out _);
                 files.Clear();
             }, ct);
     }

@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Amazon.S3;
+using CloudMounter.Cloud;
+using CloudMounter.Cloud.S3;
+using Xunit;
+using Directory = CloudMounter.Cloud.Directory;
+using File = CloudMounter.Cloud.File;
+
+namespace CloudMounter.Tests;
+
+/// <summary>
+/// Runs against the local S3-compatible server that .ci/run starts (s3rver, key and secret S3RVER)
+/// at the address in CM_S3_ENDPOINT.
+/// </summary>
+public class S3Tests
+{
+    private static readonly string Endpoint = Environment.GetEnvironmentVariable("CM_S3_ENDPOINT") ?? "http://localhost:4568";
+
+    private static AmazonOptions Options(string key = "S3RVER")
+        => new() { Endpoint = Endpoint, AccessKey = key, SecretKey = "S3RVER" };
+
+    private static async Task<string> ReadAsync(ICloudConnection c, File f)
+    {
+        var s = new MemoryStream();
+        await c.GetFileContentAsync(f, s);
+        return Encoding.UTF8.GetString(s.ToArray());
+    }
+
+    private static MemoryStream Text(string s) => new(Encoding.UTF8.GetBytes(s));
+
+    [Fact]
+    public async Task S3_connection_does_the_file_jobs_in_a_bucket()
+    {
+        var options = Options();
+        using var c = await options.ConnectAsync();
+        var root = c.GetRootDirectory();
+        var bucket = c.MakeDir(root, "cm-" + Guid.NewGuid().ToString("N")[..8]);
+        Assert.Contains(bucket.GetName(), c.GetChildren(root).Select(e => e.GetName()));
+
+        var docs = c.MakeDir(bucket, "docs");
+        var a = await c.NewFileAsync(docs, "a.txt", Text("hello"));
+        await c.NewFileAsync(docs, "b.txt", Text("world!"));
+        Assert.Equal([("a.txt", 5L), ("b.txt", 6L)], c.GetChildren(docs).Select(e => (e.GetName(), e.GetFileSize())).Order());
+        Assert.Equal(["docs"], c.GetChildren(bucket).Select(e => e.GetName()));
+        Assert.Equal("hello", await ReadAsync(c, (File)c.Get(a.Id)));
+
+        var copy = (Entry)c.GetType().GetMethod("Copy")!.Invoke(c, [a, bucket, "copy.txt"])!;
+        var moved = c.Move(docs, copy, docs, "renamed.txt", false);
+        Assert.Equal(["a.txt", "b.txt", "renamed.txt"], c.GetChildren(docs).Select(e => e.GetName()).Order());
+        Assert.Equal("hello", await ReadAsync(c, (File)moved));
+
+        // The link addresses the object on the endpoint.
+        var link = await c.GetWebViewLink(a);
+        Assert.Equal("hello", await new HttpClient().GetStringAsync(link));
+
+        c.Remove(docs);
+        c.Remove(bucket);
+        Assert.DoesNotContain(bucket.GetName(), c.GetChildren(root).Select(e => e.GetName()));
+    }
+
+    [Fact]
+    public async Task S3_errors_are_sorted_into_cloud_errors()
+    {
+        // s3rver checks the key but not a version 4 signature, so a wrong secret is told apart
+        // by the error code that S3 itself gives.
+        var e = await Assert.ThrowsAsync<AmazonS3Exception>(() => Options("WRONG").ConnectAsync());
+        Assert.Equal("InvalidAccessKeyId", e.ErrorCode);
+        Assert.True(AmazonOptions.PasswordExeption(new AmazonS3Exception("x") { ErrorCode = "SignatureDoesNotMatch" }));
+        Assert.False(AmazonOptions.PasswordExeption(e));
+
+        using var c = await Options().ConnectAsync();
+        var bucket = c.MakeDir(c.GetRootDirectory(), "cm-" + Guid.NewGuid().ToString("N")[..8]);
+        Assert.Throws<Error.NotFound>(() => c.Get(bucket.Id + "none.txt"));
+        await Assert.ThrowsAsync<Error.NotFound>(() => c.GetFileContentAsync(new File(bucket.Id + "none.txt", "none.txt", 0), new MemoryStream()));
+        c.Remove(bucket);
+    }
+
+    [Fact]
+    public void Bucket_names_and_prefixes_follow_the_S3_rules()
+    {
+        Assert.True(Options().IsBucketsRoot);
+        Assert.True(new AmazonOptions { Bucket = "/" }.IsBucketsRoot);
+        Assert.False("/".IsValidS3BucketName());
+        Assert.True("photos".IsValidS3BucketName());
+        Assert.Equal("a/b", "docs/a/b".DropPrefix("docs/"));
+        Assert.Throws<ArgumentException>(() => "docs/a".DropPrefix("x/"));
+        Assert.Equal(Amazon.RegionEndpoint.EUWest1, S3Region.EUW1.ToRegionEndpoint());
+        Assert.Null(S3Region.FindValue("nowhere-1").ToRegionEndpoint());
+    }
+}

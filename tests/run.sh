@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# Builds and runs all tests. Starts the local servers that the cloud tests use on free ports of
+# this machine, and stops them by process id when the tests end.
+set -euo pipefail
+cd "$(dirname "$0")"
+servers=$(mktemp -d)
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null || true; rm -rf "$servers"' EXIT
+free_port() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
+wait_port() { for _ in $(seq 100); do (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return; sleep 0.2; done; echo "server on port $1 did not start" >&2; exit 1; }
+
+npm install --prefix "$servers" --no-save --no-audit --no-fund --silent s3rver@3.7.1
+port=$(free_port)
+mkdir "$servers/s3"
+"$servers/node_modules/.bin/s3rver" -d "$servers/s3" -a 127.0.0.1 -p "$port" -s & pids+=($!)
+wait_port "$port"
+export CM_S3_ENDPOINT="http://127.0.0.1:$port"
+
+dotnet test CloudMounter.Tests.csproj "$@"

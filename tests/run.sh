@@ -16,4 +16,10 @@ mkdir "$servers/s3"
 wait_port "$port"
 export CM_S3_ENDPOINT="http://127.0.0.1:$port"
 
+port=$(free_port)
+export CM_GDRIVE_TOKEN="token-$RANDOM$RANDOM"
+node ../stubs/gdrive/server.js "$port" "$CM_GDRIVE_TOKEN" & pids+=($!)
+wait_port "$port"
+export CM_GDRIVE_URI="http://127.0.0.1:$port/"
+
 dotnet test CloudMounter.Tests.csproj "$@"

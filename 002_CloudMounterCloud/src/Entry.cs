@@ -41,6 +41,14 @@ public abstract class Entry
     public virtual long GetFileSize() => 0;
 
     public virtual bool IsReadOnly() => false;
+
+    /// <summary>
+    /// Entries of the same kind with the same Id stand for the same item, as the delta of
+    /// changes counts them.
+    /// </summary>
+    public override bool Equals(object? obj) => obj is Entry e && e.GetType() == GetType() && e.Id == Id;
+
+    public override int GetHashCode() => Id.GetHashCode();
 }
 
 public class File : Entry

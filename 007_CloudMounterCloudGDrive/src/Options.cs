@@ -34,6 +34,10 @@ namespace CloudMounter.Cloud.GDrive {
 		private const string CLIENT_ID = "YOUR_CLIENT_ID.apps.googleusercontent.com";
 		private const string CLIENT_SECRET = "YOUR_CLIENT_SECRET";
 		private const string TOKEN_PATH = "CloudMounter\\GDrive.Auth";
+		/// <summary>
+		/// Names the setting that points the Drive and userinfo services at another address.
+		/// </summary>
+		public const string SERVICE_URI_VARIABLE = "CM_GDRIVE_URI";
 
 		public static readonly ICloud CLOUD = new CloudImpl();
 
@@ -105,9 +109,16 @@ namespace CloudMounter.Cloud.GDrive {
 				}
 				BaseClientService.Initializer newInitializer = new BaseClientService.Initializer {
 					HttpClientInitializer = credential,
-					ApplicationName = "CloudMounter"
+					ApplicationName = "CloudMounter",
+					// Unset, the services use Google's own addresses.
+					BaseUri = Environment.GetEnvironmentVariable(SERVICE_URI_VARIABLE)
 				};
-				Userinfo userinfo = await new Oauth2Service(newInitializer).Userinfo.V2.Me.Get().ExecuteAsync().ConfigureAwait(false);
+				Userinfo userinfo;
+				try {
+					userinfo = await new Oauth2Service(newInitializer).Userinfo.V2.Me.Get().ExecuteAsync().ConfigureAwait(false);
+				} catch (Google.GoogleApiException e) when (e.HttpStatusCode == System.Net.HttpStatusCode.Unauthorized) {
+					throw new Error.Auth { options = this };
+				}
 				User = userinfo.Name;
 				Id = userinfo.Id;
 				Account = userinfo.Email;

@@ -2,17 +2,6 @@ using System.Globalization;
 
 namespace CloudMounter.Utils
 {
-    public class Localizer
-    {
-        /// <summary>
-        /// Must be set before L is first used, because L's static fields call it when the class is
-        /// initialized.
-        /// </summary>
-        public static LocalizeStringDelegate LocalizeString;
-
-        public static CultureInfo currentCultureInfo;
-    }
-
     /// <summary>
     /// Every string is localized once, when the class is initialized, so later changes of culture
     /// do not update these values.

@@ -23,6 +23,12 @@ public abstract class BasicOptions
     public DriveInfo DriveSpace { get; set; }
 
     /// <summary>
+    /// The model clears the password of such options before it stores them.
+    /// </summary>
+    [DataMember(Name = "dontSavePassword")]
+    public bool DontSavePassword { get; set; }
+
+    /// <summary>
     /// Kind and id together tell one connection from all others.
     /// </summary>
     public string ConnectionId => $"{GetCloud().Kind}.{Id}";

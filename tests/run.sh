@@ -9,7 +9,7 @@ trap 'kill "${pids[@]}" 2>/dev/null || true; rm -rf "$servers"' EXIT
 free_port() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
 wait_port() { for _ in $(seq 100); do (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return; sleep 0.2; done; echo "server on port $1 did not start" >&2; exit 1; }
 
-npm install --prefix "$servers" --no-save --no-audit --no-fund --silent s3rver@3.7.1 ftp-srv@4.6.3
+npm install --prefix "$servers" --no-save --no-audit --no-fund --silent s3rver@3.7.1 ftp-srv@4.6.3 webdav-server@2.6.3
 port=$(free_port)
 mkdir "$servers/s3"
 "$servers/node_modules/.bin/s3rver" -d "$servers/s3" -a 127.0.0.1 -p "$port" -s & pids+=($!)
@@ -28,6 +28,12 @@ export CM_FTP_PORT=$port CM_FTP_PASSWORD="pw-$RANDOM"
 mkdir "$servers/ftp"
 "$servers/node_modules/.bin/ftp-srv" "ftp://127.0.0.1:$port" --username cm --password "$CM_FTP_PASSWORD" \
     --root "$servers/ftp" --pasv-url 127.0.0.1 --pasv-min $pasv --pasv-max $(( pasv + 50 )) > "$servers/ftp.log" & pids+=($!)
+wait_port "$port"
+
+port=$(free_port)
+export CM_WEBDAV_URL="http://127.0.0.1:$port/" CM_WEBDAV_PASSWORD="pw-$RANDOM"
+mkdir "$servers/dav"
+node webdav.js "$servers/node_modules" "$port" "$servers/dav" "$CM_WEBDAV_PASSWORD" & pids+=($!)
 wait_port "$port"
 
 dotnet test CloudMounter.Tests.csproj "$@"

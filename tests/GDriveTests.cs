@@ -14,6 +14,8 @@ using Directory = CloudMounter.Cloud.Directory;
 using File = CloudMounter.Cloud.File;
 using GDriveOptions = CloudMounter.Cloud.GDrive.Options;
 
+using static CloudMounter.Tests.CloudContent;
+
 namespace CloudMounter.Tests;
 
 /// <summary>
@@ -34,15 +36,6 @@ public class GDriveTests
             new TokenResponse { AccessToken = token, ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow });
         return new GDriveOptions(user);
     }
-
-    private static async Task<string> ReadAsync(ICloudConnection c, File f)
-    {
-        var s = new MemoryStream();
-        await c.GetFileContentAsync(f, s);
-        return Encoding.UTF8.GetString(s.ToArray());
-    }
-
-    private static MemoryStream Text(string s) => new(Encoding.UTF8.GetBytes(s));
 
     [Fact]
     public async Task Drive_connection_does_the_file_jobs()

@@ -11,6 +11,8 @@ using Directory = CloudMounter.Cloud.Directory;
 using File = CloudMounter.Cloud.File;
 using LocalOptions = CloudMounter.Cloud.Local.Options;
 
+using static CloudMounter.Tests.CloudContent;
+
 namespace CloudMounter.Tests;
 
 public sealed class TempFolder : IDisposable
@@ -19,19 +21,25 @@ public sealed class TempFolder : IDisposable
     public void Dispose() => System.IO.Directory.Delete(Path, true);
 }
 
-public class LocalCloudTests : IDisposable
+/// <summary>
+/// Content of a cloud file as text, and text as content.
+/// </summary>
+public static class CloudContent
 {
-    private readonly TempFolder temp = new();
-    public void Dispose() => temp.Dispose();
-
-    private static async Task<string> ReadAsync(ICloudConnection c, File f)
+    public static async Task<string> ReadAsync(ICloudConnection c, File f)
     {
         var s = new MemoryStream();
         await c.GetFileContentAsync(f, s);
         return Encoding.UTF8.GetString(s.ToArray());
     }
 
-    private static MemoryStream Text(string s) => new(Encoding.UTF8.GetBytes(s));
+    public static MemoryStream Text(string s) => new(Encoding.UTF8.GetBytes(s));
+}
+
+public class LocalCloudTests : IDisposable
+{
+    private readonly TempFolder temp = new();
+    public void Dispose() => temp.Dispose();
 
     [Fact]
     public async Task Local_folder_connection_does_the_file_jobs()

@@ -11,6 +11,8 @@ using Xunit;
 using Directory = CloudMounter.Cloud.Directory;
 using File = CloudMounter.Cloud.File;
 
+using static CloudMounter.Tests.CloudContent;
+
 namespace CloudMounter.Tests;
 
 /// <summary>
@@ -23,15 +25,6 @@ public class S3Tests
 
     private static AmazonOptions Options(string key = "S3RVER")
         => new() { Endpoint = Endpoint, AccessKey = key, SecretKey = "S3RVER" };
-
-    private static async Task<string> ReadAsync(ICloudConnection c, File f)
-    {
-        var s = new MemoryStream();
-        await c.GetFileContentAsync(f, s);
-        return Encoding.UTF8.GetString(s.ToArray());
-    }
-
-    private static MemoryStream Text(string s) => new(Encoding.UTF8.GetBytes(s));
 
     [Fact]
     public async Task S3_connection_does_the_file_jobs_in_a_bucket()

@@ -9,6 +9,8 @@ using Xunit;
 using Directory = CloudMounter.Cloud.Directory;
 using File = CloudMounter.Cloud.File;
 
+using static CloudMounter.Tests.CloudContent;
+
 namespace CloudMounter.Tests;
 
 /// <summary>
@@ -23,15 +25,6 @@ public class WebDavTests
         User = "cm",
         Password = password ?? Environment.GetEnvironmentVariable("CM_WEBDAV_PASSWORD"),
     };
-
-    private static async Task<string> ReadAsync(ICloudConnection c, File f)
-    {
-        var s = new MemoryStream();
-        await c.GetFileContentAsync(f, s);
-        return Encoding.UTF8.GetString(s.ToArray());
-    }
-
-    private static MemoryStream Text(string s) => new(Encoding.UTF8.GetBytes(s));
 
     [Fact]
     public async Task WebDav_connection_does_the_file_jobs()

@@ -1,4 +1,4 @@
-using CloudMounter.Cloud.Error;
+using static CloudMounter.Cloud.Error;
 using Dropbox.Api;
 using Dropbox.Api.Users;
 using log4net;

@@ -1,11 +1,59 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Box.Sdk.Gen;
+using CloudMounter.Cloud;
 using CloudMounter.Cloud.Box;
 using Xunit;
+using File = CloudMounter.Cloud.File;
+
+using static CloudMounter.Tests.CloudContent;
 
 namespace CloudMounter.Tests;
 
+[Collection("browser")]
 public class BoxTests
 {
+    static BoxTests() => Environment.SetEnvironmentVariable("CM_BOX_ROOT", Browser.Temp);
+
+    [Fact]
+    public async Task Box_signs_in_and_does_the_file_jobs()
+    {
+        var code = "u" + Guid.NewGuid().ToString("N")[..8];
+        var flow = BoxOptions.CLOUD.CreateOptionsAsync();
+        var query = await Browser.OpenedQueryAsync();
+        using (var http = new HttpClient())
+            await http.GetStringAsync($"{query["redirect_uri"]}?code={code}&state={query["state"]}");
+        var options = (BoxOptions)await flow;
+        Assert.Equal((code, code + "@localhost"), (options.Id, options.Account));
+        Assert.True(options.DriveSpace.FreeBytes > 0);
+
+        using var c = await options.ConnectAsync();
+        var root = c.GetRootDirectory();
+        var dir = c.MakeDir(root, "docs");
+        var sub = c.MakeDir(dir, "sub");
+        var a = await c.NewFileAsync(dir, "a.txt", Text("hello"));
+        await c.NewFileAsync(dir, "b.txt", Text("world!"));
+        Assert.Equal(["docs"], c.GetChildren(root).Select(e => e.GetName()));
+        Assert.Equal([("a.txt", 5L), ("b.txt", 6L), ("sub", 0L)], c.GetChildren(dir).Select(e => (e.GetName(), e.GetFileSize())).Order());
+        Assert.Equal("hello", await ReadAsync(c, (File)c.Get(a.Id)));
+        Assert.IsType<CloudMounter.Cloud.Directory>(c.Get(sub.Id));
+        Assert.Equal(11, c.GetDrive().UsedBytes);
+
+        var copy = ((Connection)c).Copy(a, sub, "copy.txt");
+        Assert.Equal("hello", await ReadAsync(c, (File)copy));
+        var moved = c.Move(dir, a, sub, "copy.txt", true);
+        Assert.Equal(["copy.txt"], c.GetChildren(sub).Select(e => e.GetName()));
+        Assert.Equal("hello", await ReadAsync(c, (File)moved));
+        c.Remove(dir);
+        Assert.Empty(c.GetChildren(root));
+        Assert.Throws<Error.NotFound>(() => c.Get(dir.Id));
+        c.MakeDir(root, "docs");
+        Assert.Throws<BoxException>(() => c.MakeDir(root, "docs"));
+    }
+
     [Fact]
     public void Box_errors_are_sorted_by_their_message()
     {

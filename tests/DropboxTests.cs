@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -15,16 +16,16 @@ using static CloudMounter.Tests.CloudContent;
 namespace CloudMounter.Tests;
 
 /// <summary>
-/// Signs in through Options' own loopback flow: a fake xdg-open takes the authorize URI that the
-/// flow opens, and the test plays the browser's two requests with the code of the account.
+/// Plays the browser of the sign-in flows: a fake xdg-open on PATH keeps the URI that a flow
+/// opens, and the test answers the flow's loopback listener with the account's code. The classes
+/// that use it share one collection, so that their sign-ins do not run at once.
 /// </summary>
-public class DropboxTests
+public static class Browser
 {
-    private static readonly string Temp = System.IO.Directory.CreateTempSubdirectory("dropbox").FullName;
+    public static readonly string Temp = System.IO.Directory.CreateTempSubdirectory("signin").FullName;
 
-    static DropboxTests()
+    static Browser()
     {
-        Environment.SetEnvironmentVariable("CM_DROPBOX_ROOT", Temp);
         var open = Path.Combine(Temp, "xdg-open");
         System.IO.File.WriteAllText(open, $"#!/bin/sh\necho \"$1\" > {Temp}/url.tmp && mv {Temp}/url.tmp {Temp}/url\n");
         System.IO.File.SetUnixFileMode(open, (UnixFileMode)0b111_101_101);
@@ -32,14 +33,32 @@ public class DropboxTests
     }
 
     /// <summary>
-    /// Waits for the flow to open the browser, then answers with the code.
+    /// Waits for a flow to open the browser and gives the query of the URI it opened.
     /// </summary>
-    private static async Task SendCodeAsync(string code)
+    public static async Task<NameValueCollection> OpenedQueryAsync()
     {
         var url = Path.Combine(Temp, "url");
         while (!System.IO.File.Exists(url)) await Task.Delay(50);
         var query = HttpUtility.ParseQueryString(new Uri(System.IO.File.ReadAllText(url).Trim()).Query);
         System.IO.File.Delete(url);
+        return query;
+    }
+}
+
+/// <summary>
+/// Signs in through Options' own loopback flow, with the test as the browser.
+/// </summary>
+[Collection("browser")]
+public class DropboxTests
+{
+    static DropboxTests() => Environment.SetEnvironmentVariable("CM_DROPBOX_ROOT", Browser.Temp);
+
+    /// <summary>
+    /// Answers the opened authorize URI with the code, as the browser's two requests.
+    /// </summary>
+    private static async Task SendCodeAsync(string code)
+    {
+        var query = await Browser.OpenedQueryAsync();
         var redirect = $"{query["redirect_uri"]}?code={code}&state={query["state"]}";
         using var http = new HttpClient();
         await http.GetStringAsync(redirect);

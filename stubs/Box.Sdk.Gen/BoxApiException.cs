@@ -7,5 +7,9 @@ namespace Box.Sdk.Gen
     public class BoxApiException : Exception
     {
         public BoxApiException(string message) : base(message) { }
+
+        public BoxApiException(int statusCode, string message) : base(message) => StatusCode = statusCode;
+
+        public int StatusCode { get; }
     }
 }

@@ -31,14 +31,7 @@ public class BoxTests
         Assert.True(options.DriveSpace.FreeBytes > 0);
 
         using var c = await options.ConnectAsync();
-        var root = c.GetRootDirectory();
-        var dir = c.MakeDir(root, "docs");
-        var sub = c.MakeDir(dir, "sub");
-        var a = await c.NewFileAsync(dir, "a.txt", Text("hello"));
-        await c.NewFileAsync(dir, "b.txt", Text("world!"));
-        Assert.Equal(["docs"], c.GetChildren(root).Select(e => e.GetName()));
-        Assert.Equal([("a.txt", 5L), ("b.txt", 6L), ("sub", 0L)], c.GetChildren(dir).Select(e => (e.GetName(), e.GetFileSize())).Order());
-        Assert.Equal("hello", await ReadAsync(c, (File)c.Get(a.Id)));
+        var (root, dir, sub, a) = await MakeDocsAsync(c);
         Assert.IsType<CloudMounter.Cloud.Directory>(c.Get(sub.Id));
         Assert.Equal(11, c.GetDrive().UsedBytes);
 

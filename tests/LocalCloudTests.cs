@@ -34,6 +34,23 @@ public static class CloudContent
     }
 
     public static MemoryStream Text(string s) => new(Encoding.UTF8.GetBytes(s));
+
+    /// <summary>
+    /// On an empty account: makes "docs" with "sub", "a.txt" and "b.txt", and checks the lists and
+    /// a.txt's content.
+    /// </summary>
+    public static async Task<(Directory Root, Directory Dir, Directory Sub, File A)> MakeDocsAsync(ICloudConnection c)
+    {
+        var root = c.GetRootDirectory();
+        var dir = c.MakeDir(root, "docs");
+        var sub = c.MakeDir(dir, "sub");
+        var a = await c.NewFileAsync(dir, "a.txt", Text("hello"));
+        await c.NewFileAsync(dir, "b.txt", Text("world!"));
+        Assert.Equal(["docs"], c.GetChildren(root).Select(e => e.GetName()));
+        Assert.Equal([("a.txt", 5L), ("b.txt", 6L), ("sub", 0L)], c.GetChildren(dir).Select(e => (e.GetName(), e.GetFileSize())).Order());
+        Assert.Equal("hello", await ReadAsync(c, (File)c.Get(a.Id)));
+        return (root, dir, sub, a);
+    }
 }
 
 public class LocalCloudTests : IDisposable

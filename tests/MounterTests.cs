@@ -189,3 +189,32 @@ public class MounterTests : IDisposable
         Assert.True(cache.Borrow('X'));
     }
 }
+
+public class PipeServerTests
+{
+    private static string Request(string pipeName, string request, bool menu)
+    {
+        using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", pipeName, System.IO.Pipes.PipeDirection.InOut);
+        pipe.Connect(5000);
+        var buffer = System.Text.Encoding.Unicode.GetBytes(request);
+        pipe.Write(buffer, 0, buffer.Length);
+        if (!menu) return pipe.ReadByte().ToString();
+        buffer = new byte[256];
+        return System.Text.Encoding.Unicode.GetString(buffer, 0, pipe.Read(buffer, 0, buffer.Length));
+    }
+
+    [Fact]
+    public void Requests_get_the_menu_text_or_the_verb_byte_and_0_when_they_fail()
+    {
+        var name = "clm_test" + Guid.NewGuid().ToString("N");
+        using var server = new PipeServer(name,
+            path => Task.FromResult("copylink:Copy link of " + path),
+            (verb, path) => verb == "showmenu" ? Task.FromResult((byte)1) : throw new VerbNotFoundException());
+        server.Start();
+
+        Assert.Equal(@"copylink:Copy link of E:\a b.txt", Request(name, @"menu E:\a b.txt", true));
+        Assert.Equal("1", Request(name, @"showmenu E:\a b.txt", false));
+        Assert.Equal("0", Request(name, @"nosuchverb E:\a", false));
+        Assert.Equal("0", Request(name, "showmenu", false));
+    }
+}

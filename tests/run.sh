@@ -37,3 +37,9 @@ node webdav.js "$servers/node_modules" "$port" "$servers/dav" "$CM_WEBDAV_PASSWO
 wait_port "$port"
 
 dotnet test CloudMounter.Tests.csproj "$@"
+
+# The shell extension (005) is built for .NET Framework and tested under Mono, in Xvfb.
+dotnet build shell/CloudMounter.ShellExtension.Tests.csproj -o "$servers/shell" -v q -nologo
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    "$servers/shell/CloudMounter.ShellExtension.Tests.dll" -noappdomain

@@ -36,6 +36,9 @@ mkdir "$servers/dav"
 node webdav.js "$servers/node_modules" "$port" "$servers/dav" "$CM_WEBDAV_PASSWORD" & pids+=($!)
 wait_port "$port"
 
+# Everything builds, the WPF program and the examples too; the activator stand-in is native.
+dotnet build ../CloudMounter.sln -v q -nologo
+gcc -shared -fPIC -Wall -o "$servers/libactivator.so" ../stubs/activator/activator.c
 dotnet test CloudMounter.Tests.csproj "$@"
 
 # The shell extension (005) is built for .NET Framework and tested under Mono, in Xvfb.

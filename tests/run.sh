@@ -36,6 +36,12 @@ mkdir "$servers/dav"
 node webdav.js "$servers/node_modules" "$port" "$servers/dav" "$CM_WEBDAV_PASSWORD" & pids+=($!)
 wait_port "$port"
 
+port=$(free_port)
+mkdir "$servers/graph"
+node ../stubs/graph/server.js "$port" "$servers/graph" & pids+=($!)
+wait_port "$port"
+export CM_GRAPH_URI="http://127.0.0.1:$port/v1.0"
+
 # Everything builds, the WPF program and the examples too; the activator stand-in is native.
 dotnet build ../CloudMounter.sln -v q -nologo
 gcc -shared -fPIC -Wall -o "$servers/libactivator.so" ../stubs/activator/activator.c

@@ -19,7 +19,9 @@ namespace SharedMemory
         public SharedArray(string name, int length)
         {
             var stream = Open(name, FileMode.OpenOrCreate);
-            file = Map(stream, Math.Max(stream.Length, 4 + (long)length * elementSize));
+            // Mono maps no more than the file holds, so the file is grown first.
+            stream.SetLength(Math.Max(stream.Length, 4 + (long)length * elementSize));
+            file = Map(stream, stream.Length);
             view = file.CreateViewAccessor();
             view.Write(0, length);
         }

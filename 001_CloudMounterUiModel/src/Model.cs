@@ -32,7 +32,7 @@ using static CloudMounter.Mounter.Verbs;
 using System.Windows.Threading;
 using CloudMounter.Ui.Activator;
 using CloudMounter.Utils;
-using CloudMounter.Utils.WizardModel;
+using static CloudMounter.Utils.WizardModel;
 using Hardcodet.Wpf.TaskbarNotification;
 
 using System.Threading.Tasks;
@@ -461,7 +461,7 @@ namespace CloudMounter.Ui.Model
                 // When free space is low, the previous drives.json is left as it was.
                 if(free < DriveMinimumSpace)
                 {
-                    var freeSpace = StringHelper.StringFromSize(free);
+                    var freeSpace = CloudMounter.Utils.StringHelper.StringFromSize(free);
                     logger.Warn($"Not enough free space to save connections: {freeSpace} left in ({folder})");
                     return;
                 }

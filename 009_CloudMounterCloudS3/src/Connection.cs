@@ -18,7 +18,7 @@ using Nito.AsyncEx.Synchronous;
 
 namespace CloudMounter.Cloud.S3
 {
-    internal sealed class Connection : ICloudConnection, IBucketConnectionCache, IBucketResolver
+    public sealed class Connection : ICloudConnection, IBucketConnectionCache, IBucketResolver
     {
         private readonly AmazonS3Client client;
         private readonly ConcurrentDictionary<string, AmazonS3Client> buckets = new ConcurrentDictionary<string, AmazonS3Client>();

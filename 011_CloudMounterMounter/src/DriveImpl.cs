@@ -157,6 +157,21 @@ namespace CloudMounter.Mounter
 
         public Entry? ResolveMeta(string path, bool refresh) => Resolve(path).Entry;
 
+        /// <summary>
+        /// Size and free space of the local disk that holds the folder.
+        /// </summary>
+        public static void DriveFreeBytes(string folder, out ulong total, out ulong free)
+        {
+            var disk = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(folder))!);
+            total = (ulong)disk.TotalSize;
+            free = (ulong)disk.AvailableFreeSpace;
+        }
+
+        /// <summary>
+        /// The connection the drive runs over, for what the drive does not do itself, as links.
+        /// </summary>
+        public ICloudConnection Cloud => cloud;
+
         public Directory OpenDirectory(string path) => Get<Directory>(path);
 
         public Directory CreateDirectory(string path)

@@ -28,8 +28,18 @@ char Activator_IsGoodToWork(uintptr_t a) { (void)a; return 0; }
 char Activator_IsTimeBackward(uintptr_t a) { (void)a; return 0; }
 char Activator_IsDemoKey(uintptr_t a) { (void)a; return 0; }
 char Activator_IsBadLocaltime(uintptr_t a) { (void)a; return 0; }
-/* A null BSTR: no reactivation date. */
+/* Null BSTRs: no dates, description, user, HID or status, and every activation, online or
+ * offline, and every offline request comes back without a result. */
 void *Activator_NextReactivation(uintptr_t a) { (void)a; return NULL; }
+void *Activator_FirstActivation(uintptr_t a) { (void)a; return NULL; }
+void *Activator_ActivationDate(uintptr_t a) { (void)a; return NULL; }
+void *Activator_LicenseDescription(uintptr_t a) { (void)a; return NULL; }
+void *Activator_RegisteredUserName(uintptr_t a) { (void)a; return NULL; }
+void *Activator_HID(uintptr_t a) { (void)a; return NULL; }
+void *Activator_LicenseStatus(uintptr_t a) { (void)a; return NULL; }
+void *Activator_ActivateOnline(uintptr_t a, void *key) { (void)a; (void)key; return NULL; }
+void *Activator_ActivateOffline(uintptr_t a) { (void)a; return NULL; }
+void *Activator_OfflineRequest(uintptr_t a, void *key) { (void)a; (void)key; return NULL; }
 void Activator_UpdateStatus(uintptr_t a) { (void)a; }
 void Activator_UpdateStatusAsync(uintptr_t a, callback_t callback) { (void)a; if (callback) callback(); }
 /* Installing a licence fails. */

@@ -50,6 +50,13 @@ namespace CloudMounter.Utils
         /// <summary>
         /// The activation URL fills the placeholder in the manual activation message.
         /// </summary>
+        public static string Text(string key) => Localizer.LocalizeString(key);
+
+        /// <summary>
+        /// The localized text of the key, with the arguments put in its placeholders.
+        /// </summary>
+        public static string Text(string key, params object[] args) => string.Format(Localizer.LocalizeString(key), args);
+
         public static string IDSA_msg_activate_manually = string.Format(Localizer.LocalizeString("msg207"), "https://activate.example");
     }
 }

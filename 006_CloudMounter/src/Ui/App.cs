@@ -63,9 +63,12 @@ namespace CloudMounter.Ui
 
         protected override void OnExit(ExitEventArgs e)
         {
-            pipeServer?.Dispose();
-            if (mutex != null && pipeServer != null)
+            // Only the instance that started the model shuts it down.
+            if (pipeServer != null)
+            {
+                pipeServer.Dispose();
                 Model.Model.Instance.Shutdown();
+            }
             mutex?.Dispose();
             base.OnExit(e);
         }

@@ -71,11 +71,15 @@ namespace CloudMounter.Ui.Core.ViewModels
             try
             {
                 writeProtected = !IsPro && !Options.CloudOptions.IsExpiredWritable;
-                mounted = await Options.MountAsync(writeProtected, this);
+                var drive = await Options.MountAsync(writeProtected, this);
+                mounted = drive;
                 IsMounted = true;
                 OnPropertyChanged(nameof(Letter));
-                _ = mounted.Task.ContinueWith(task =>
+                // A drive that ends on its own (the driver unmounted it) is shown unmounted.
+                _ = drive.Task.ContinueWith(task =>
                 {
+                    if (mounted != drive)
+                        return;
                     mounted = null;
                     IsMounted = false;
                 });

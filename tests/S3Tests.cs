@@ -16,15 +16,23 @@ using static CloudMounter.Tests.CloudContent;
 namespace CloudMounter.Tests;
 
 /// <summary>
-/// Runs against the local S3-compatible server that .ci/run starts (s3rver, key and secret S3RVER)
-/// at the address in CM_S3_ENDPOINT.
+/// Runs against the local S3 servers (moto) that tests/run.sh starts: the one at CM_S3_ENDPOINT
+/// takes any key, the one at CM_S3_AUTH_ENDPOINT checks signatures made with CM_S3_KEY and
+/// CM_S3_SECRET.
 /// </summary>
 public class S3Tests
 {
     private static readonly string Endpoint = Environment.GetEnvironmentVariable("CM_S3_ENDPOINT") ?? "http://localhost:4568";
 
-    private static AmazonOptions Options(string key = "S3RVER")
-        => new() { Endpoint = Endpoint, AccessKey = key, SecretKey = "S3RVER" };
+    private static AmazonOptions Options(string secret = "any")
+        => new() { Endpoint = Endpoint, AccessKey = "any", SecretKey = secret };
+
+    private static AmazonOptions SignedOptions(string secret)
+        => new()
+        {
+            Endpoint = Environment.GetEnvironmentVariable("CM_S3_AUTH_ENDPOINT") ?? "http://localhost:4569",
+            AccessKey = Environment.GetEnvironmentVariable("CM_S3_KEY") ?? "", SecretKey = secret,
+        };
 
     [Fact]
     public async Task S3_connection_does_the_file_jobs_in_a_bucket()
@@ -47,9 +55,14 @@ public class S3Tests
         Assert.Equal(["a.txt", "b.txt", "renamed.txt"], c.GetChildren(docs).Select(e => e.GetName()).Order());
         Assert.Equal("hello", await ReadAsync(c, (File)moved));
 
-        // The link addresses the object on the endpoint.
+        // The link addresses the object on the endpoint; only a public object opens without a key.
+        var web = new HttpClient();
         var link = await c.GetWebViewLink(a);
-        Assert.Equal("hello", await new HttpClient().GetStringAsync(link));
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await web.GetAsync(link)).StatusCode);
+        Assert.Equal(link, await c.GetPublicLinkAsync(a));
+        Assert.Equal("hello", await web.GetStringAsync(link));
+        await ((Connection)c).MakePrivateAsync(a);
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await web.GetAsync(link)).StatusCode);
 
         c.Remove(docs);
         c.Remove(bucket);
@@ -59,14 +72,11 @@ public class S3Tests
     [Fact]
     public async Task S3_errors_are_sorted_into_cloud_errors()
     {
-        // s3rver checks the key but not a version 4 signature, so a wrong secret is told apart
-        // by the error code that S3 itself gives.
-        var e = await Assert.ThrowsAsync<AmazonS3Exception>(() => Options("WRONG").ConnectAsync());
-        Assert.Equal("InvalidAccessKeyId", e.ErrorCode);
-        Assert.True(AmazonOptions.PasswordExeption(new AmazonS3Exception("x") { ErrorCode = "SignatureDoesNotMatch" }));
-        Assert.False(AmazonOptions.PasswordExeption(e));
+        var e = await Assert.ThrowsAsync<AmazonS3Exception>(() => SignedOptions("wrong").ConnectAsync());
+        Assert.True(AmazonOptions.PasswordExeption(e));
+        Assert.False(AmazonOptions.PasswordExeption(new AmazonS3Exception("x") { ErrorCode = "InvalidAccessKeyId" }));
 
-        using var c = await Options().ConnectAsync();
+        using var c = await SignedOptions(Environment.GetEnvironmentVariable("CM_S3_SECRET")!).ConnectAsync();
         var bucket = c.MakeDir(c.GetRootDirectory(), "cm-" + Guid.NewGuid().ToString("N")[..8]);
         Assert.Throws<Error.NotFound>(() => c.Get(bucket.Id + "none.txt"));
         await Assert.ThrowsAsync<Error.NotFound>(() => c.GetFileContentAsync(new File(bucket.Id + "none.txt", "none.txt", 0), new MemoryStream()));

@@ -9,12 +9,23 @@ trap 'kill "${pids[@]}" 2>/dev/null || true; rm -rf "$servers"' EXIT
 free_port() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
 wait_port() { for _ in $(seq 100); do (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return; sleep 0.2; done; echo "server on port $1 did not start" >&2; exit 1; }
 
-npm install --prefix "$servers" --no-save --no-audit --no-fund --silent s3rver@3.7.1 ftp-srv@4.6.3 webdav-server@2.6.3
+npm install --prefix "$servers" --no-save --no-audit --no-fund --silent ftp-srv@4.6.3 webdav-server@2.6.3
+# moto (Python, on the machine) stands in for S3: one server takes any key, the other checks
+# signatures against the access key that its first three (unchecked) calls make.
 port=$(free_port)
-mkdir "$servers/s3"
-"$servers/node_modules/.bin/s3rver" -d "$servers/s3" -a 127.0.0.1 -p "$port" -s & pids+=($!)
+moto_server -H 127.0.0.1 -p "$port" > "$servers/s3.log" 2>&1 & pids+=($!)
 wait_port "$port"
 export CM_S3_ENDPOINT="http://127.0.0.1:$port"
+port=$(free_port)
+INITIAL_NO_AUTH_ACTION_COUNT=3 moto_server -H 127.0.0.1 -p "$port" > "$servers/s3auth.log" 2>&1 & pids+=($!)
+wait_port "$port"
+export CM_S3_AUTH_ENDPOINT="http://127.0.0.1:$port"
+iam() { AWS_ACCESS_KEY_ID=x AWS_SECRET_ACCESS_KEY=x aws --region us-east-1 --endpoint-url "$CM_S3_AUTH_ENDPOINT" iam "$@" --user-name cm; }
+iam create-user > /dev/null
+iam put-user-policy --policy-name s3 \
+    --policy-document '{"Version":"2012-10-17","Statement":[{"Effect":"Allow","Action":"s3:*","Resource":"*"}]}'
+read -r CM_S3_KEY CM_S3_SECRET < <(iam create-access-key --query 'AccessKey.[AccessKeyId,SecretAccessKey]' --output text)
+export CM_S3_KEY CM_S3_SECRET
 
 port=$(free_port)
 export CM_GDRIVE_TOKEN="token-$RANDOM$RANDOM"

@@ -51,6 +51,22 @@ public static class CloudContent
         Assert.Equal("hello", await ReadAsync(c, (File)c.Get(a.Id)));
         return (root, dir, sub, a);
     }
+
+    /// <summary>
+    /// After MakeDocsAsync and a copy of a.txt as sub/copy.txt: checks the copy, moves a.txt over
+    /// it, removes "docs" and checks that the account is empty again; gives the moved file.
+    /// </summary>
+    public static async Task<Entry> MoveOverCopyAndRemoveAsync(ICloudConnection c, (Directory Root, Directory Dir, Directory Sub, File A) docs, Entry copy)
+    {
+        Assert.Equal("hello", await ReadAsync(c, (File)copy));
+        var moved = c.Move(docs.Dir, docs.A, docs.Sub, "copy.txt", true);
+        Assert.Equal(["copy.txt"], c.GetChildren(docs.Sub).Select(e => e.GetName()));
+        Assert.Equal("hello", await ReadAsync(c, (File)moved));
+        c.Remove(docs.Dir);
+        Assert.Empty(c.GetChildren(docs.Root));
+        Assert.Throws<Error.NotFound>(() => c.Get(docs.Dir.Id));
+        return moved;
+    }
 }
 
 public class LocalCloudTests : IDisposable

@@ -35,17 +35,11 @@ public class MegaTests
         using var c = await options.ConnectAsync();
         Assert.Null(options.Password);
         Assert.True(options.DriveSpace.FreeBytes > 0);
-        var (root, dir, sub, a) = await MakeDocsAsync(c);
+        var docs = await MakeDocsAsync(c);
+        var (root, _, sub, a) = docs;
         Assert.Equal(11, c.GetDrive().UsedBytes);
 
-        var copy = ((Connection)c).Copy(a, sub, "copy.txt");
-        Assert.Equal("hello", await ReadAsync(c, (File)copy));
-        var moved = c.Move(dir, a, sub, "copy.txt", true);
-        Assert.Equal(["copy.txt"], c.GetChildren(sub).Select(e => e.GetName()));
-        Assert.Equal("hello", await ReadAsync(c, (File)moved));
-        c.Remove(dir);
-        Assert.Empty(c.GetChildren(root));
-        Assert.Throws<Error.NotFound>(() => c.Get(dir.Id));
+        await MoveOverCopyAndRemoveAsync(c, docs, ((Connection)c).Copy(a, sub, "copy.txt"));
 
         // The session is the credential: a new options object with it connects without password.
         var again = (MegaOptions)await MegaOptions.CLOUD.CreateOptionsAsync();

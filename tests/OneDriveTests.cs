@@ -32,17 +32,11 @@ public class OneDriveTests
 
         // A plain connect is silent: it finds the account and its token in the cache file.
         using var c = await options.ConnectAsync();
-        var (root, dir, sub, a) = await MakeDocsAsync(c);
+        var docs = await MakeDocsAsync(c);
+        var (_, _, sub, a) = docs;
         Assert.Equal(11, c.GetDrive().UsedBytes);
-        var copy = ((Connection)c).Copy(a, sub, "copy.txt");
-        Assert.Equal("hello", await ReadAsync(c, (File)copy));
-        var moved = c.Move(dir, a, sub, "copy.txt", true);
+        var moved = await MoveOverCopyAndRemoveAsync(c, docs, ((Connection)c).Copy(a, sub, "copy.txt"));
         Assert.Equal(a.Id, moved.Id);
-        Assert.Equal(["copy.txt"], c.GetChildren(sub).Select(e => e.GetName()));
-        Assert.Equal("hello", await ReadAsync(c, (File)moved));
-        c.Remove(dir);
-        Assert.Empty(c.GetChildren(root));
-        Assert.Throws<Error.NotFound>(() => c.Get(dir.Id));
 
         // Without its cache entry a silent connect can't sign in.
         System.IO.File.Delete(Options.TokenStore.FilePath);

@@ -24,8 +24,8 @@ public class S3Tests
 {
     private static readonly string Endpoint = Environment.GetEnvironmentVariable("CM_S3_ENDPOINT") ?? "http://localhost:4568";
 
-    private static AmazonOptions Options(string secret = "any")
-        => new() { Endpoint = Endpoint, AccessKey = "any", SecretKey = secret };
+    private static AmazonOptions Options()
+        => new() { Endpoint = Endpoint, AccessKey = "any", SecretKey = "any" };
 
     private static AmazonOptions SignedOptions(string secret)
         => new()

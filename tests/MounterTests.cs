@@ -36,7 +36,23 @@ sealed class DokanFileInfo : IDokanFileInfo
 
 sealed class Notifier : IUserNotifier
 {
+    public readonly Dictionary<string, Verbs.IconOverlay> Statuses = new();
+    public readonly List<string> AtUploadStart = new();
+    public int Uploads;
+
     public void Mounted(DokanInstance instance) { }
+
+    public void SetEntryStatus(string path, Verbs.IconOverlay? status)
+    {
+        if (status is { } s) Statuses[path] = s;
+        else Statuses.Remove(path);
+    }
+
+    public void CountUploads(int change)
+    {
+        Uploads += change;
+        if (change > 0) AtUploadStart.Add(string.Join(" ", Statuses.OrderBy(p => p.Key).Select(p => $"{p.Key}={p.Value.GetStringValue()}")));
+    }
 }
 
 public class MounterTests : IDisposable
@@ -44,13 +60,14 @@ public class MounterTests : IDisposable
     private readonly TempFolder temp = new();
     private readonly MountOptions options;
     private readonly DriveImpl impl;
+    private readonly Notifier notifier = new();
     private readonly Operations ops;
 
     public MounterTests()
     {
         options = new MountOptions(new LocalOptions(temp.Path)) { Label = "Local" };
         // Joined as Options_Mount.MountAsync joins them.
-        impl = new DriveImpl(options.CloudOptions.ConnectAsync(false).Result, new Notifier());
+        impl = new DriveImpl(options.CloudOptions.ConnectAsync(false).Result, notifier);
         ops = new Operations(options, impl, new(), new(), new ManualResetEvent(false), LogManager.GetLogger("dokan"));
     }
 
@@ -134,6 +151,49 @@ public class MounterTests : IDisposable
         new System.IO.FileInfo(Path.Combine(temp.Path, "a.txt")).IsReadOnly = true;
         Assert.Equal(NtStatus.PrivilegeNotHeld, Write(@"\a.txt", "y", FileMode.Open));
         Assert.Equal("x", Read(@"\a.txt"));
+    }
+
+    private DokanFileInfo OpenAndWrite(string path, string text)
+    {
+        var info = new DokanFileInfo();
+        Assert.Equal(NtStatus.Success, ops.CreateFile(path, DokanNet.FileAccess.GenericWrite, FileShare.None, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
+        var chunk = Encoding.UTF8.GetBytes(text);
+        for (int i = 0; i < 64; i++)
+            Assert.Equal(NtStatus.Success, ops.WriteFile(path, chunk, out _, i * chunk.Length, info));
+        return info;
+    }
+
+    [Fact]
+    public void A_file_written_on_one_handle_is_uploaded_once_when_it_closes_and_shows_upload_meanwhile()
+    {
+        System.IO.Directory.CreateDirectory(Path.Combine(temp.Path, "docs"));
+        var stored = Path.Combine(temp.Path, "docs", "a.txt");
+        File.WriteAllText(stored, "old");
+        var info = OpenAndWrite(@"\docs\a.txt", "0123456789");
+        Assert.Equal("old", File.ReadAllText(stored));
+        Assert.Empty(notifier.AtUploadStart);
+
+        ops.Cleanup(@"\docs\a.txt", info);
+        Assert.Equal(string.Concat(Enumerable.Repeat("0123456789", 64)), File.ReadAllText(stored));
+        Assert.Equal([@"\docs\=upload \docs\a.txt=upload"], notifier.AtUploadStart);
+        Assert.Empty(notifier.Statuses);
+        Assert.Equal(0, notifier.Uploads);
+
+        // Opened and closed without a write, the file is not uploaded again.
+        Assert.StartsWith("0123456789", Read(@"\docs\a.txt"));
+        Assert.Single(notifier.AtUploadStart);
+    }
+
+    [Fact]
+    public void A_failed_write_back_leaves_error_on_the_file_and_its_folder()
+    {
+        System.IO.Directory.CreateDirectory(Path.Combine(temp.Path, "d"));
+        File.WriteAllText(Path.Combine(temp.Path, "d", "a.txt"), "old");
+        var info = OpenAndWrite(@"\d\a.txt", "new");
+        System.IO.Directory.Delete(Path.Combine(temp.Path, "d"), true);
+        ops.Cleanup(@"\d\a.txt", info);
+        Assert.Equal(new Dictionary<string, Verbs.IconOverlay> { [@"\d\"] = Verbs.IconOverlay.Overlay2, [@"\d\a.txt"] = Verbs.IconOverlay.Overlay2 }, notifier.Statuses);
+        Assert.Equal(0, notifier.Uploads);
     }
 
     [Fact]

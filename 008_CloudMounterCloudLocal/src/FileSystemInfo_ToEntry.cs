@@ -6,6 +6,14 @@ using System;
 
 namespace CloudMounter.Cloud.Local
 {
+    /// <summary>
+    /// A file of the folder, read-only while its attribute says so.
+    /// </summary>
+    internal sealed class LocalFile(string id, string name, long size, bool readOnly) : File(id, name, size)
+    {
+        public override bool IsReadOnly() => readOnly;
+    }
+
     internal static class FileSystemInfo_ToEntry
     {
         /// <summary>
@@ -24,10 +32,11 @@ namespace CloudMounter.Cloud.Local
         /// Reading Length throws FileNotFoundException if the file is missing; the timestamps are
         /// local time, not UTC.
         /// </summary>
-        internal static File ToFile(this System.IO.FileInfo @this) => new(
+        internal static File ToFile(this System.IO.FileInfo @this) => new LocalFile(
             id: @this.FullName,
             name: @this.Name,
-            size: @this.Length
+            size: @this.Length,
+            readOnly: @this.IsReadOnly
         )
         {
             Created = @this.CreationTime,

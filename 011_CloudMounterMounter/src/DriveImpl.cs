@@ -19,8 +19,8 @@ using FileAccess = DokanNet.FileAccess;
 namespace CloudMounter.Mounter
 {
     /// <summary>
-    /// A file opened through the drive: its content is read whole on first use and written back
-    /// whole after each change.
+    /// A file opened through the drive: its content is read whole on first use and, once changed,
+    /// written back whole when a handle of it closes.
     /// </summary>
     public interface IFile
     {
@@ -47,6 +47,10 @@ namespace CloudMounter.Mounter
         private readonly IUserNotifier userNotifier;
         private readonly ConcurrentDictionary<string, CachedFile> files = new();
         private readonly ConcurrentDictionary<string, (byte[] Key, bool Names)> unlocked = new();
+        // Files changed since their last write-back, by the entry their handles close with.
+        private readonly ConcurrentDictionary<File, CachedFile> changed = new(ReferenceEqualityComparer.Instance);
+        // Transfers and failed uploads by file path; each folder above shows the first of its files'.
+        private readonly Dictionary<string, Verbs.IconOverlay> statuses = new();
         private volatile bool stopped;
 
         public DriveImpl(ICloudConnection cloud, IUserNotifier userNotifier)
@@ -201,8 +205,9 @@ namespace CloudMounter.Mounter
         public IFile TruncateFile(string path)
         {
             var file = (CachedFile)OpenFile(path);
+            CheckWritable(file);
             file.content = new MemoryStream();
-            Flush(file);
+            changed[file.Meta] = file;
             return file;
         }
 
@@ -214,7 +219,7 @@ namespace CloudMounter.Mounter
 
         public void TryRemoveCachedFile(IFile file)
         {
-            if (file is CachedFile cached && !cached.HasHandles)
+            if (file is CachedFile cached && !cached.HasHandles && !changed.ContainsKey(cached.Meta))
                 files.TryRemove(cached.Path, out _);
         }
 
@@ -222,8 +227,14 @@ namespace CloudMounter.Mounter
         {
             if (deletePending)
             {
+                changed.TryRemove(meta, out _);
                 cloud.Remove(meta);
                 files.TryRemove(Normalize(path), out _);
+            }
+            else if (changed.TryRemove(meta, out var file))
+            {
+                Flush(file);
+                TryRemoveCachedFile(file);
             }
         }
 
@@ -291,23 +302,32 @@ namespace CloudMounter.Mounter
         public int WriteFile(string path, byte[] buffer, long offset, IFile file)
         {
             var cached = (CachedFile)file;
-            if (cached.readOnly) throw new Error.Entry.IsReadonly(cached.Meta, nameof(WriteFile));
+            CheckWritable(cached);
             var content = Load(cached);
             lock (content)
             {
                 content.Position = offset;
                 content.Write(buffer, 0, buffer.Length);
             }
-            Flush(cached);
+            changed[cached.Meta] = cached;
             return buffer.Length;
         }
 
         public void SetFileSize(string path, long length, IFile file)
         {
             var cached = (CachedFile)file;
+            CheckWritable(cached);
             var content = Load(cached);
             lock (content) content.SetLength(length);
-            Flush(cached);
+            changed[cached.Meta] = cached;
+        }
+
+        /// <summary>
+        /// Refuses a change that the file's write-back would not take.
+        /// </summary>
+        private static void CheckWritable(CachedFile file)
+        {
+            if (file.readOnly || file.Meta.IsReadOnly()) throw new Error.Entry.IsReadonly(file.Meta, nameof(CheckWritable));
         }
 
         private MemoryStream Load(CachedFile file)
@@ -315,7 +335,9 @@ namespace CloudMounter.Mounter
             if (file.content == null)
             {
                 var stored = new MemoryStream();
-                cloud.GetFileContentAsync(file.Meta, stored).GetAwaiter().GetResult();
+                Report(file.Path, Verbs.IconOverlay.Overlay3);
+                try { cloud.GetFileContentAsync(file.Meta, stored).GetAwaiter().GetResult(); }
+                finally { Report(file.Path, null); }
                 file.content = file.crypto is { } c
                     ? new MemoryStream(Cipher.Decrypt(c.Key, stored.ToArray()))
                     : stored;
@@ -328,8 +350,42 @@ namespace CloudMounter.Mounter
             byte[] data;
             lock (file.content!) data = file.content.ToArray();
             if (file.crypto is { } c) data = Cipher.Encrypt(c.Key, data);
-            cloud.SetFileContentAsync(file.Meta, new MemoryStream(data)).GetAwaiter().GetResult();
+            Report(file.Path, Verbs.IconOverlay.Overlay1);
+            userNotifier.CountUploads(1);
+            try
+            {
+                cloud.SetFileContentAsync(file.Meta, new MemoryStream(data)).GetAwaiter().GetResult();
+                Report(file.Path, null);
+            }
+            catch
+            {
+                // Kept changed, so the cache holds the content and the next close tries again.
+                changed.TryAdd(file.Meta, file);
+                Report(file.Path, Verbs.IconOverlay.Overlay2);
+                throw;
+            }
+            finally { userNotifier.CountUploads(-1); }
             file.Meta.SetFileSize(data.Length);
+        }
+
+        /// <summary>
+        /// Hands the file's status (null: none) to the user notifier, and to each folder above it,
+        /// as "\Docs\", the first status of the files below it: upload, error, then download.
+        /// </summary>
+        private void Report(string path, Verbs.IconOverlay? status)
+        {
+            lock (statuses)
+            {
+                if (status is { } s) statuses[path] = s;
+                else statuses.Remove(path);
+                userNotifier.SetEntryStatus(path, status);
+                var folder = "\\";
+                foreach (var part in Split(path).SkipLast(1))
+                {
+                    folder += part + "\\";
+                    userNotifier.SetEntryStatus(folder, statuses.Where(p => p.Key.StartsWith(folder)).Min(p => (Verbs.IconOverlay?)p.Value));
+                }
+            }
         }
 
         public void Mounted() => log.Info("Mounted");

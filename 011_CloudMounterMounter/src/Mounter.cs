@@ -5,11 +5,23 @@ using CloudMounter.Mounter.Crypto;
 namespace CloudMounter.Mounter
 {
     /// <summary>
-    /// Asked by the mount for what only the user can give, and told when a drive is up.
+    /// Asked by the mount for what only the user can give, and told when a drive is up and
+    /// of its transfers.
     /// </summary>
     public interface IUserNotifier
     {
         void Mounted(DokanInstance instance);
+
+        /// <summary>
+        /// The overlay that a drive path ("\Docs\a.txt", or "\Docs\" for a folder) shows: upload
+        /// or download while it runs, error after a failed upload; null for none.
+        /// </summary>
+        void SetEntryStatus(string path, Verbs.IconOverlay? status);
+
+        /// <summary>
+        /// One more upload runs (1), or one has ended (-1).
+        /// </summary>
+        void CountUploads(int change);
     }
 
     public interface IMountedDrive

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CloudMounter.Cloud;
@@ -24,6 +25,12 @@ namespace CloudMounter.Ui.Core.ViewModels
         public bool Contains(string path, Verbs.IconOverlay overlay, bool addSlashToEnd)
             => (statuses.TryGetValue(path, out var status) && status == overlay)
                || (addSlashToEnd && statuses.TryGetValue(path + "\\", out status) && status == overlay);
+
+        public void Set(string path, Verbs.IconOverlay? status)
+        {
+            if (status is { } s) statuses[path] = s;
+            else statuses.TryRemove(path, out _);
+        }
     }
 
     /// <summary>
@@ -35,6 +42,7 @@ namespace CloudMounter.Ui.Core.ViewModels
         private IMountedDrive mounted;
         private bool isMounted;
         private bool writeProtected;
+        private int uploadCount;
 
         public Drive(Options options)
         {
@@ -46,7 +54,7 @@ namespace CloudMounter.Ui.Core.ViewModels
         public string Name => Options.Label;
         public string Letter => Options.Letter;
         public string MountPoint => Options.GetMountPoint();
-        public int UploadCount { get; private set; }
+        public int UploadCount => uploadCount;
         public EntryStatuses EntryStatuses { get; } = new EntryStatuses();
         public IFolderAPI FolderCryptoAPI => mounted?.CryptoApi;
         public bool IsPro => CloudMounter.Ui.Activator.Activator.Instance.IsPro;
@@ -92,6 +100,14 @@ namespace CloudMounter.Ui.Core.ViewModels
         }
 
         public void Mounted(DokanInstance instance) => logger.Info($"Mounted '{Name}' on {Options.Letter}:");
+
+        public void SetEntryStatus(string path, Verbs.IconOverlay? status) => EntryStatuses.Set(path, status);
+
+        public void CountUploads(int change)
+        {
+            Interlocked.Add(ref uploadCount, change);
+            OnPropertyChanged(nameof(UploadCount));
+        }
 
         public void Unmount()
         {

@@ -76,6 +76,8 @@ public class GDriveTests
         c.Remove(moved);
         c.Remove(dir);
         Assert.Throws<Error.NotFound>(() => c.Get(a.Id));
+        // A removal comes without the file's metadata and is reported by id.
+        Assert.True(delta.GetDelta()[new File(a.Id, "", 0)]);
     }
 
     [Fact]

@@ -129,7 +129,7 @@ namespace CloudMounter.Cloud.GDrive
             }
             // The first delay is 500–999 ms, and each retry adds a random amount below the current
             // delay, e.g. 700 grows to at most 1399. Once the delay reaches 15000 ms the loop ends
-            // with no further attempt.
+            // with no further attempt and the download fails.
             var request = service.Files.Get(file.Id);
             var rnd = new Random();
             int timeout = 500 + rnd.Next(500);
@@ -167,6 +167,7 @@ namespace CloudMounter.Cloud.GDrive
                 await Task.Delay(timeout, cancellationToken).ConfigureAwait(false);
                 timeout = timeout + rnd.Next(timeout);
             }
+            throw new InvalidOperationException();
         }
 
         /// <summary>
@@ -225,6 +226,7 @@ namespace CloudMounter.Cloud.GDrive
                 await Task.Delay(timeout, cancellationToken).ConfigureAwait(false);
                 timeout = timeout + rnd.Next(timeout);
             }
+            throw new InvalidOperationException();
         }
 
         /// <summary>
@@ -307,8 +309,8 @@ namespace CloudMounter.Cloud.GDrive
 				free = quota.Limit;
 			if (quota.Usage != null)
 				usage = quota.Usage;
-			if (free != null && usage != null && free > usage)
-				free = free - usage;
+			if (free != null && usage != null)
+				free = free > usage ? free - usage : 0;
 			if (info.MaxUploadSize != null)
 			{
 				var teamDriveList = service.Teamdrives.List();
@@ -646,7 +648,8 @@ namespace CloudMounter.Cloud.GDrive
                 var changes = GetChanges(pageToken);
                 foreach (var change in changes.Changes)
                 {
-                    var entry = ToEntry(change.File);
+                    // A removed file comes without its metadata, so only its id is known.
+                    var entry = change.File != null ? ToEntry(change.File) : new File(change.FileId, "", 0);
                     // A later change to an entry that compares equal overwrites the earlier flag.
                     ret[entry] = change.Removed.GetValueOrDefault();
                 }

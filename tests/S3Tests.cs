@@ -49,6 +49,11 @@ public class S3Tests
         Assert.Equal([("a.txt", 5L), ("b.txt", 6L)], c.GetChildren(docs).Select(e => (e.GetName(), e.GetFileSize())).Order());
         Assert.Equal(["docs"], c.GetChildren(bucket).Select(e => e.GetName()));
         Assert.Equal("hello", await ReadAsync(c, (File)c.Get(a.Id)));
+        // A drive of the one bucket stays on the endpoint.
+        var single = Options();
+        single.Bucket = bucket.GetName();
+        using (var b = await single.ConnectAsync())
+            Assert.Equal(["docs"], b.GetChildren(b.GetRootDirectory()).Select(e => e.GetName()));
 
         var copy = (Entry)c.GetType().GetMethod("Copy")!.Invoke(c, [a, bucket, "copy.txt"])!;
         var moved = c.Move(docs, copy, docs, "renamed.txt", false);

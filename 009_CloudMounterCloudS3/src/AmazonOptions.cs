@@ -78,14 +78,23 @@ namespace CloudMounter.Cloud.S3
         public override Task<ICloudConnection> ConnectAsync(bool refresh = false)
         {
             var client = MakeClient(!IsBucketsRoot);
-            Update(client);
+            try
+            {
+                Update(client);
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
 
             return Task.FromResult((ICloudConnection)new Connection(client, this));
         }
 
         public void Update()
         {
-            Update(MakeClient(false));
+            using var client = MakeClient(false);
+            Update(client);
         }
 
         internal AmazonS3Client MakeClient(AmazonS3Config config)
@@ -104,7 +113,8 @@ namespace CloudMounter.Cloud.S3
 
         /// <summary>
         /// ForcePathStyle puts the bucket name in the URL path instead of the host name. When
-        /// withRegionEndpoint is set and the name passes V2 validation, the bucket location is
+        /// withRegionEndpoint is set, the service is Amazon's own (a region endpoint would replace
+        /// any other service URL) and the name passes V2 validation, the bucket location is
         /// fetched with a blocking call and mapped through ToRegionEndpoint. The first client is
         /// disposed and a new one is built on the same config, which now carries that region.
         /// </summary>
@@ -117,12 +127,21 @@ namespace CloudMounter.Cloud.S3
             };
 
             var client = MakeClient(config);
-            if (withRegionEndpoint && AmazonS3Util.ValidateV2Bucket(Bucket))
+            if (withRegionEndpoint && GetServiceUrl() == AmazonOptions.DefaultServiceUrl && AmazonS3Util.ValidateV2Bucket(Bucket))
             {
-                var response = Task.Run(() => client.GetBucketLocationAsync(
-                    Bucket,
-                    default
-                )).WaitAndUnwrapException();
+                GetBucketLocationResponse response;
+                try
+                {
+                    response = Task.Run(() => client.GetBucketLocationAsync(
+                        Bucket,
+                        default
+                    )).WaitAndUnwrapException();
+                }
+                catch
+                {
+                    client.Dispose();
+                    throw;
+                }
                 config.RegionEndpoint = response.Location.ToRegionEndpoint();
                 client.Dispose();
                 client = MakeClient(config);

@@ -143,6 +143,8 @@ public class MounterTests : IDisposable
         Assert.Equal(NtStatus.ObjectNameCollision, Write(@"\a.txt", "y"));
         Assert.Equal(NtStatus.Success, Dir(@"\d", FileMode.CreateNew));
         Assert.Equal(NtStatus.ObjectNameCollision, Dir(@"\d", FileMode.CreateNew));
+        Assert.Equal(NtStatus.Success, Dir(@"\d", FileMode.OpenOrCreate));
+        Assert.Equal(NtStatus.Success, Dir(@"\", FileMode.OpenOrCreate));
         Assert.Equal(NtStatus.ObjectNameCollision, ops.MoveFile(@"\a.txt", @"\d", false, new DokanFileInfo()));
         Assert.Equal(NtStatus.Success, Write(@"\d\c.txt", "z"));
         Assert.Equal(NtStatus.DirectoryNotEmpty, ops.DeleteDirectory(@"\d", new DokanFileInfo()));
@@ -227,6 +229,23 @@ public class MounterTests : IDisposable
         Assert.Equal((byte)FolderState.Decrypted, api.GetState(@"\safe"));
         Assert.Equal("secret text", File.ReadAllText(Path.Combine(temp.Path, "safe", "new.txt")));
         Assert.Equal(2, System.IO.Directory.GetFiles(Path.Combine(temp.Path, "safe")).Length);
+    }
+
+    public class Offline : System.Reflection.DispatchProxy
+    {
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+            => throw new System.Net.Http.HttpRequestException("offline");
+    }
+
+    [Fact]
+    public void A_lost_connection_is_a_network_error_that_unmounts()
+    {
+        var unmount = new ManualResetEvent(false);
+        var lost = new Operations(options, new DriveImpl(System.Reflection.DispatchProxy.Create<CloudMounter.Cloud.ICloudConnection, Offline>(), notifier),
+            new(), new(), unmount, LogManager.GetLogger("dokan"));
+        lost.GetDiskFreeSpace(out _, out _, out _, new DokanFileInfo());
+        Assert.IsType<CloudMounter.Cloud.Error.Network>(lost.Exception);
+        Assert.True(unmount.WaitOne(0));
     }
 
     [Fact]

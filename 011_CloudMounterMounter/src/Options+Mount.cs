@@ -57,9 +57,9 @@ namespace CloudMounter.Mounter
 		/// <returns>letter of the drive</returns>
 		public string? Borrow()
         {
-            // The set is unordered, so which free letter is taken is not fixed; an empty set makes
-            // Last throw rather than return null.
-            char free = cache.Last();
+            // Letters of drives in use are skipped. The set is unordered, so which free letter is
+            // taken is not fixed; an empty set makes Last throw rather than return null.
+            char free = Get().Last().First();
 			return Borrow(free) ? $"{free}" : null;
         }
 
@@ -209,6 +209,9 @@ namespace CloudMounter.Mounter
                 }
                 catch (Exception e)
                 {
+                    // Also when connecting failed before the inner finally; a second Dispose does
+                    // nothing.
+                    dokan.Dispose();
                     // TrySet is used because Operations may already have completed the mount;
                     // rethrowing also faults the returned Task.
                     mountCompletion.TrySetException(e);
@@ -275,9 +278,8 @@ namespace CloudMounter.Mounter
 	            try {
 					// A missing key or value gives null and falls to the default arm; a value of a
 					// non-int type throws and is caught.
-					var value = (int?)Registry.CurrentUser
-					                          .OpenSubKey(@"SOFTWARE\CloudMounter")?
-					                          .GetValue("DefaultMountType");
+					using var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\CloudMounter");
+					var value = (int?)key?.GetValue("DefaultMountType");
 					return value switch {
 					    0 => DokanOptions.RemovableDrive,
 					    1 => 0,

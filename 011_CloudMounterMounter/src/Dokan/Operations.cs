@@ -149,8 +149,8 @@ namespace CloudMounter.Mounter.Dokan
 
                 NtStatus OpenDirectory()
                 {
-                    // If directory exists
-                    if (mode != FileMode.Open)
+                    // If directory exists, only a new one is refused
+                    if (mode == FileMode.CreateNew)
                         return NtStatus.ObjectNameCollision;
 
                     var directory = impl.OpenDirectory(path);
@@ -512,7 +512,7 @@ namespace CloudMounter.Mounter.Dokan
                     OpException.NotImplemented => new() { Status = NtStatus.NotImplemented },
                     OpException.PathNotFound => new() { Status = NtStatus.ObjectPathNotFound },
                     NotFound => new() { Status = NtStatus.ObjectNameNotFound, Exception = e },
-                    HttpRequestException httpE => new() { Status = NtStatus.ObjectNameNotFound, Exception = new Network(httpE) },
+                    HttpRequestException httpE => new() { Status = NtStatus.ObjectNameNotFound, Exception = e = new Network(httpE) },
                     OpException.AccessDenied => new() { Status = NtStatus.PrivilegeNotHeld, Exception = e },
                     Entry.IsReadonly => new() { Status = NtStatus.PrivilegeNotHeld, Exception = e },
                     Entry.MoveNotAllowed => new() { Status = NtStatus.AccessDenied, Exception = e },

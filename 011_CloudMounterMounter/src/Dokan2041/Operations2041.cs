@@ -192,9 +192,8 @@ namespace CloudMounter.Mounter.Dokan2041
 
                 NtStatus OpenDirectoryOnly()
                 {
-                    // Any mode other than Open on an existing directory reports FileExists. This
-                    // covers Create, CreateNew and OpenOrCreate on the root too.
-                    if (mode != FileMode.Open) return DokanResult.FileExists;
+                    // CreateNew on an existing directory reports FileExists, on the root too.
+                    if (mode == FileMode.CreateNew) return DokanResult.FileExists;
 
                     var dir = impl.OpenDirectory(path);
                     info.Context = contextFactory.OpenDirectory(dir);
@@ -505,7 +504,7 @@ namespace CloudMounter.Mounter.Dokan2041
         {
             Result<NtStatus> convertException()
             {
-                // Only one level of AggregateException is unwrapped. The reassignment also changes
+                // Only one level of AggregateException is unwrapped. The reassignments also change
                 // what CheckAuthError below receives.
                 e = e is AggregateException ? e.InnerException! : e;
                 switch (e)
@@ -519,7 +518,7 @@ namespace CloudMounter.Mounter.Dokan2041
                     // The cases are checked in order, so the specific OpException cases take
                     // priority over these general ones.
                     case NotFound: return new Result<NtStatus> { Status = DokanResult.FileNotFound, Exception = e };
-                    case HttpRequestException h: return new Result<NtStatus> { Status = DokanResult.FileNotFound, Exception = new Network(h) };
+                    case HttpRequestException h: return new Result<NtStatus> { Status = DokanResult.FileNotFound, Exception = e = new Network(h) };
                     case OpException.AccessDenied: return new Result<NtStatus> { Status = NtStatus.PrivilegeNotHeld, Exception = e };
                     case CloudMounter.Cloud.Error.Entry.IsReadonly: return new Result<NtStatus> { Status = NtStatus.PrivilegeNotHeld, Exception = e };
                     case CloudMounter.Cloud.Error.Entry.MoveNotAllowed: return new Result<NtStatus> { Status = DokanResult.AccessDenied, Exception = e };

@@ -211,6 +211,8 @@ public class MounterTests : IDisposable
         var stored = System.IO.Directory.GetFiles(Path.Combine(temp.Path, "safe")).Select(Path.GetFileName).ToList();
         Assert.Contains(DriveImpl.KEY_FILE, stored);
         Assert.All(stored.Where(n => n != DriveImpl.KEY_FILE), n => Assert.EndsWith(DriveImpl.ENCRYPTED_EXT, n));
+        // The oldest extension marks encrypted files too.
+        Assert.True(CloudMounter.Cloud.Entry_Name_IsEncrypted.GetEncryption(new("a", ".mountencr")));
         Assert.DoesNotContain(stored, n => n!.Contains("new"));
         Assert.All(stored, n => Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(temp.Path, "safe", n!))));
         Assert.Equal(new Dictionary<string, long> { ["old.txt"] = 6, ["new.txt"] = 11 }, List(@"\safe"));

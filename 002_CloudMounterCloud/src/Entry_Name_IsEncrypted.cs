@@ -8,10 +8,10 @@ public static class Entry_Name_IsEncrypted
     /// </summary>
     public static bool? GetEncryption(this Entry.Name name)
     {
-        // This older extension marks files as unencrypted.
+        // This older extension marks encrypted files too.
         if (name.ext == ".mountencr")
         {
-            return false;
+            return true;
         }
         
         if (name.ext == ".mountencr2")

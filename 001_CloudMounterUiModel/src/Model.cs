@@ -625,7 +625,7 @@ namespace CloudMounter.Ui.Model
             // DirectoryInfo.Exists is false for files, so files only get share items, and those
             // are for a non-directory.
             var isDirectory = di.Exists;
-            if (isDirectory && drive.AllowEncryption)
+            if (isDirectory && drive?.AllowEncryption == true)
             {
                 // No encryption items are offered on Windows 7.
                 if (!Environment.OSVersion.IsWindows7())
@@ -653,7 +653,7 @@ namespace CloudMounter.Ui.Model
                     }
                 }
             }
-            var shareItems = drive.Options.CloudOptions.ShareMenuItems(isDirectory);
+            var shareItems = drive?.Options.CloudOptions.ShareMenuItems(isDirectory);
             if (shareItems != null)
             {
                 foreach (var item in shareItems)

@@ -51,8 +51,7 @@ namespace CloudMounter.Cloud.Box
                 {
                     // The expiry check searches the full raw text, not just the extracted
                     // "message" field.
-                    message = exception.Message;
-                    if (message.Contains("Refresh token has expired"))
+                    if (exception.Message.Contains("Refresh token has expired"))
                     {
                         message = "Refresh token has expired";
                         return new(BoxStatusCode.RefreshExpired, message);

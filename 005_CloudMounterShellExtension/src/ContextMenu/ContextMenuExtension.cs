@@ -69,7 +69,10 @@ namespace CloudMounter.ShellExtension.ContextMenu
 					var height = User32.GetSystemMetrics(User32.SystemMetric.SM_CYMENUCHECK);
 					// Icon scaled to the system check-mark size so it fits the menu's image
 					// column.
-					var bitmap = new Bitmap(Properties.Resources.CloudMounterIcon.ToBitmap(), new Size(width, height));
+					Bitmap bitmap;
+					using (var icon = Properties.Resources.CloudMounterIcon)
+					using (var source = icon.ToBitmap())
+						bitmap = new Bitmap(source, new Size(width, height));
 
 					foreach (var item in items)
 					{

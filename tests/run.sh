@@ -58,7 +58,7 @@ dotnet build ../CloudMounter.sln -v q -nologo
 gcc -shared -fPIC -Wall -o "$servers/libactivator.so" ../stubs/activator/activator.c
 dotnet test CloudMounter.Tests.csproj "$@"
 
-# The shell extension (005) is built for .NET Framework and tested under Mono, in Xvfb.
+# The shell extension is built for .NET Framework and tested under Mono, in Xvfb.
 dotnet build shell/CloudMounter.ShellExtension.Tests.csproj -o "$servers/shell" -v q -nologo
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \

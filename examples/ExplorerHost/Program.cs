@@ -1,4 +1,4 @@
-// Plays Explorer's part for the shell extension (005), which Explorer loads and which can't run
+// Plays Explorer's part for the shell extension, which Explorer loads and which can't run
 // here: hands a path to the context menu and to each overlay handler and prints what came back.
 //   mono ExplorerHost.exe <path> [folder] [tool-mutex]
 // "folder" hands the path in as a folder. Mono sees a named mutex only in the process that made

@@ -1,5 +1,5 @@
 // The tool's end of the shell extension's channel, for the ExplorerHost example: the desktop
-// program (006) is WPF and can't run here, so this holds its mutex and drive table and answers on
+// program is WPF and can't run here, so this holds its mutex and drive table and answers on
 // its pipe through the mounter's PipeServer, with the model's two calls played by fixed answers:
 //   dotnet PipeEnd.dll <mounted letter> [overlay verb ...]
 // The menu offers copy link and make public; "showmenu" and the overlay verbs named on the

@@ -1,5 +1,5 @@
 // Stand-in for the Box .NET SDK (Box.Sdk.Gen), which no registry here serves: only the members
-// that 003 calls. An error answer of the Box API, whose message holds the answer's text.
+// that CloudMounter.Cloud.Box calls. An error answer of the Box API, whose message holds the answer's text.
 using System;
 
 namespace Box.Sdk.Gen

@@ -1,5 +1,5 @@
 // Stand-in for the Box .NET SDK (Box.Sdk.Gen), which no registry here serves: only the members
-// that 003 calls. Each user keeps the files in a folder named after the user's id below
+// that CloudMounter.Cloud.Box calls. Each user keeps the files in a folder named after the user's id below
 // CM_BOX_ROOT (or a "box" folder in the temp folder). The root folder's id is "0", the others'
 // are their paths below it ("/folder/name"), so ids change on a move here.
 using System;

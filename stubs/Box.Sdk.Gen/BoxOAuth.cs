@@ -1,5 +1,5 @@
 // Stand-in for the Box .NET SDK (Box.Sdk.Gen), which no registry here serves: only the members
-// that 003 calls. The OAuth server is not rebuilt: the code exchange gives tokens for the code it
+// that CloudMounter.Cloud.Box calls. The OAuth server is not rebuilt: the code exchange gives tokens for the code it
 // is given, whose user id is the code itself; a refresh token it did not give has expired.
 using System;
 using System.Threading.Tasks;

@@ -1,5 +1,5 @@
 // Stand-in for the Dropbox .NET SDK (Dropbox.Api), which no registry here serves: only the members
-// that 004 calls. Each account keeps its files in a folder named after its id, below
+// that CloudMounter.Cloud.Dropbox calls. Each account keeps its files in a folder named after its id, below
 // CM_DROPBOX_ROOT (or a "dropbox" folder in the temp folder).
 using System;
 using System.IO;

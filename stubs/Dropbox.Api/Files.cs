@@ -1,5 +1,5 @@
 // Stand-in for the Dropbox .NET SDK (Dropbox.Api), which no registry here serves: only the file
-// routes that 004 calls, done on the account's local folder. Paths are "" for the root and
+// routes that CloudMounter.Cloud.Dropbox calls, done on the account's local folder. Paths are "" for the root and
 // "/folder/name" below it; errors are ApiExceptions with the route's error tag.
 using System;
 using System.Collections.Generic;

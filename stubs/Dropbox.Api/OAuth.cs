@@ -1,5 +1,5 @@
 // Stand-in for the Dropbox .NET SDK (Dropbox.Api), which no registry here serves: only the members
-// that 004 calls. The OAuth server is not rebuilt: the authorize URI carries the request as the
+// that CloudMounter.Cloud.Dropbox calls. The OAuth server is not rebuilt: the authorize URI carries the request as the
 // service reads it, and the code exchange gives tokens for the code it is given, whose account id
 // is the code itself.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the SharedMemory library's SharedArray<T> (not served by any registry here): only
-// the members that the model (001) and the shell extension (005) call. The array is shared between
+// the members that the model and the shell extension call. The array is shared between
 // processes of this machine through a memory-mapped file named after the array in the temp folder;
 // its first four bytes hold the length.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the SharpShell library (not served by any registry here): only the members that
-// the shell extension (005) calls. Explorer is the host and can't run here, so the COM interfaces
+// the shell extension calls. Explorer is the host and can't run here, so the COM interfaces
 // it would call are stood in by public methods named after them, which a host program calls.
 using System;
 using System.Collections.Generic;

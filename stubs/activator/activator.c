@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native activator library that 006's Activator loads (a licence server's
+ * Stand-in for the native activator library that the program's Activator loads (a licence server's
  * client, which is not to be had): it always refuses. No licence is ever good to work, every
  * licence is expired, and a status update finds nothing new. Built as libactivator.so by
  * tests/run.sh; on Windows it would be x64/activator.dll.

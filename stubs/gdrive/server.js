@@ -1,5 +1,5 @@
 // Stand-in for Google Drive v3 and the userinfo call of OAuth2 v2, for tests and tries on this
-// machine only. It serves, over plain HTTP, the calls that 007's Connection and Options make:
+// machine only. It serves, over plain HTTP, the calls that the GDrive cloud's Connection and Options make:
 // about, files list/get/create/update/delete (media download and resumable upload included),
 // permissions, changes, team drives and userinfo, doing the work on files kept in memory.
 // Requests must carry the bearer token given at start; any other token is refused with 401.

@@ -170,13 +170,13 @@ namespace CloudMounter.Cloud.Dropbox
             try
             {
                 using var http = new HttpListener { Prefixes = { LoopbackHost } };
-                var exprectedState = Guid.NewGuid().ToString("N");
+                var expectedState = Guid.NewGuid().ToString("N");
                 var OAuthFlow = new PKCEOAuthFlow();
 
                 // With offline access the response includes the refresh token kept by
                 // AuthenticateAsync. The state value is checked again in ProcessCodeFlowAsync.
                 var authorizeUri = OAuthFlow.GetAuthorizeUri(
-                    OAuthResponseType.Code, AppKey, RedirectUri.ToString(), exprectedState,
+                    OAuthResponseType.Code, AppKey, RedirectUri.ToString(), expectedState,
                     true, false, null, false, TokenAccessType.Offline, null, IncludeGrantedScopes.None
                 );
                 http.Start();
@@ -200,7 +200,7 @@ namespace CloudMounter.Cloud.Dropbox
                 var redirectUri = await HandleJSRedirectAsync(http).ConfigureAwait(false);
 
                 var tokenResult = await OAuthFlow.ProcessCodeFlowAsync(
-                    redirectUri, AppKey, RedirectUri.ToString(), exprectedState
+                    redirectUri, AppKey, RedirectUri.ToString(), expectedState
                 ).ConfigureAwait(false);
 
                 http.Stop();

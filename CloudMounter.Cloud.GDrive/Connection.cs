@@ -320,7 +320,7 @@ namespace CloudMounter.Cloud.GDrive
 					free = info.MaxUploadSize;
 			}
 			if (free == null)
-				free = new long?(99999999999999L);
+				free = 99999999999999L;
 			long? total = usage + free;
 			var driveInfo = new DriveInfo
 			{
@@ -366,7 +366,7 @@ namespace CloudMounter.Cloud.GDrive
 
             var fileRequest = service.Files.Get(entry.Id);
             fileRequest.Fields = "webViewLink";
-            return await Task.FromResult((await ExecuteAsync(fileRequest).ConfigureAwait(false)).WebViewLink).ConfigureAwait(false);
+            return (await ExecuteAsync(fileRequest).ConfigureAwait(false)).WebViewLink;
         }
 
         /// <summary>
@@ -709,8 +709,8 @@ namespace CloudMounter.Cloud.GDrive
             {
                 try
                 {
-                    var targetd = Get(shortcutDetails.TargetId) as Directory;
-                    entry = new DirectoryShortcut(meta.Id, meta.Name, targetd);
+                    var targetDirectory = Get(shortcutDetails.TargetId) as Directory;
+                    entry = new DirectoryShortcut(meta.Id, meta.Name, targetDirectory);
                 }
                 catch (Error.NotFound)
                 {
@@ -728,8 +728,8 @@ namespace CloudMounter.Cloud.GDrive
             {
                 try
                 {
-                    var targetf = Get(shortcutDetails.TargetId) as File;
-                    entry = new FileShortcut(meta.Id, meta.Name, targetf);
+                    var targetFile = Get(shortcutDetails.TargetId) as File;
+                    entry = new FileShortcut(meta.Id, meta.Name, targetFile);
                 }
                 catch (Error.NotFound)
                 {

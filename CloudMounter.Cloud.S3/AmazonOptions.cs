@@ -235,7 +235,7 @@ namespace CloudMounter.Cloud.S3
         /// True only for an AmazonS3Exception with code SignatureDoesNotMatch, which S3 returns
         /// when the request signature made with the secret key does not match its own.
         /// </summary>
-        public static bool PasswordExeption(Exception e)
+        public static bool IsPasswordException(Exception e)
         {
             if (e is AmazonS3Exception s3e && s3e.ErrorCode == SignatureDoesNotMatch)
             {

@@ -53,7 +53,7 @@ namespace CloudMounter.Cloud.S3
             {
                 throw new Error.NotFound(e);
             }
-            catch (AmazonS3Exception e) when (AmazonOptions.PasswordExeption(e) || e.ErrorCode == "InvalidAccessKeyId")
+            catch (AmazonS3Exception e) when (AmazonOptions.IsPasswordException(e) || e.ErrorCode == "InvalidAccessKeyId")
             {
                 throw new Error.Auth { options = Options };
             }

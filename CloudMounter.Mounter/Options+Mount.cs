@@ -25,12 +25,12 @@ namespace CloudMounter.Mounter
         /// <summary>
         /// All possible letters in correct order to not clash with floppy drives.
         /// </summary>
-        public const string POSIBLE_DRIVE_LETTERS = "CDEFGHIJKLMNOPQRSTUVWXYZ";
+        public const string POSSIBLE_DRIVE_LETTERS = "CDEFGHIJKLMNOPQRSTUVWXYZ";
 
         /// <summary>
         /// Letters that are available to borrow
         /// </summary>
-        private HashSet<char> cache = new HashSet<char>(POSIBLE_DRIVE_LETTERS);
+        private HashSet<char> cache = new HashSet<char>(POSSIBLE_DRIVE_LETTERS);
 
         /// <summary>
         /// Letters that was borrowed from <see cref="cache"/> but not returned yet
@@ -239,7 +239,7 @@ namespace CloudMounter.Mounter
 
             internal MountedDrive(DokanNet.Dokan dokan, DriveImpl impl, Task task, TaskCompletionSource<bool> unmountCompletion, char drive)
             {
-                this.impl = impl;
+                this.Impl = impl;
                 this.Task = task;
                 this.unmountCompletion = unmountCompletion;
                 this.drive = drive;
@@ -252,17 +252,17 @@ namespace CloudMounter.Mounter
             /// </summary>
             public void Unmount()
             {
-                impl.Stop();
+                Impl.Stop();
                 dokan.Unmount(drive);
                 unmountCompletion.Task.Wait(TimeSpan.FromMinutes(5));
             }
 
-            public DriveImpl impl {
+            public DriveImpl Impl {
 				get;
                 private set;
 			}
 
-            public IFolderAPI CryptoApi => impl;
+            public IFolderAPI CryptoApi => Impl;
 
             public Task Task { get; private set; }
 

@@ -39,7 +39,7 @@ namespace CloudMounter.ShellExtension
 		/// Position in this string is the index into the shared drive table, so "C" is index 0; A
 		/// and B are never asked about.
 		/// </summary>
-		const string POSIBLE_DRIVE_LETTERS = "CDEFGHIJKLMNOPQRSTUVWXYZ";
+		const string POSSIBLE_DRIVE_LETTERS = "CDEFGHIJKLMNOPQRSTUVWXYZ";
 
 		public static int Request(string verb, string path)
 		{
@@ -115,7 +115,7 @@ namespace CloudMounter.ShellExtension
 
 		public static bool IsDriveExists(char letter)
 		{
-			int index = POSIBLE_DRIVE_LETTERS.IndexOf(letter);
+			int index = POSSIBLE_DRIVE_LETTERS.IndexOf(letter);
 
 			if (index < 0)
 			{

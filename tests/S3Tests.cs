@@ -78,8 +78,8 @@ public class S3Tests
     public async Task S3_errors_are_sorted_into_cloud_errors()
     {
         var e = await Assert.ThrowsAsync<AmazonS3Exception>(() => SignedOptions("wrong").ConnectAsync());
-        Assert.True(AmazonOptions.PasswordExeption(e));
-        Assert.False(AmazonOptions.PasswordExeption(new AmazonS3Exception("x") { ErrorCode = "InvalidAccessKeyId" }));
+        Assert.True(AmazonOptions.IsPasswordException(e));
+        Assert.False(AmazonOptions.IsPasswordException(new AmazonS3Exception("x") { ErrorCode = "InvalidAccessKeyId" }));
 
         using var c = await SignedOptions(Environment.GetEnvironmentVariable("CM_S3_SECRET")!).ConnectAsync();
         var bucket = c.MakeDir(c.GetRootDirectory(), "cm-" + Guid.NewGuid().ToString("N")[..8]);

@@ -88,13 +88,13 @@ namespace CloudMounter.Mounter.Dokan
                     break;
 
                 case DeleteFileContext _ when info.DeletePending:
-                    var result2 = Eval(() => {
+                    var deleteResult = Eval(() => {
                         impl.DeleteFile(fileName);
                     });
                     tracer.Add(new Trace(info, nameof(Cleanup))
                     {
                         path  = fileName,
-                        result = result2,
+                        result = deleteResult,
                         level = hasContext ? Level.Debug : Level.Verbose,
                     });
                     info.Context = null;

@@ -325,14 +325,13 @@ namespace CloudMounter.Mounter.Dokan2041
         {
             var t = Eval(() => impl.GetDriveInfo());
             var di = t.value;
-            var info2 = t.result;
             // When the drive info cannot be read, both free and total are reported as
             // long.MaxValue rather than zero. The volume then does not appear full.
             freeBytesAvailable = totalNumberOfFreeBytes = di?.FreeBytes ?? long.MaxValue;
             totalNumberOfBytes = di?.TotalBytes ?? long.MaxValue;
             return tracer.Add(new Trace(info, nameof(GetDiskFreeSpace))
             {
-                result = info2,
+                result = t.result,
                 parameters = $"* free={freeBytesAvailable} total={totalNumberOfBytes}"
             });
         }

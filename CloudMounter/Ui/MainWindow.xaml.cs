@@ -69,7 +69,7 @@ namespace CloudMounter.Ui
 
         private void Remove_Click(object sender, RoutedEventArgs e) => model.RemoveDrive(DriveOf(sender));
 
-        private void ToggleSelected_Click(object sender, RoutedEventArgs e) => model.ToogleSelectedDriveMountState();
+        private void ToggleSelected_Click(object sender, RoutedEventArgs e) => model.ToggleSelectedDriveMountState();
 
         private void RemoveSelected_Click(object sender, RoutedEventArgs e) => model.RemoveSelectedDrive();
 

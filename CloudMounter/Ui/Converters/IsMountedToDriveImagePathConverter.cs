@@ -14,7 +14,7 @@ namespace CloudMounter.Ui.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
             => value is true && parameter is BasicOptions options
-                ? new BitmapImage(new Uri(ICloug_Uris.GetBigImage(options.GetCloud()), UriKind.Absolute))
+                ? new BitmapImage(new Uri(ICloud_Uris.GetBigImage(options.GetCloud()), UriKind.Absolute))
                 : null;
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -176,7 +176,7 @@ namespace CloudMounter.Ui.Model
             set => SetField(ref _logMenuVisibility, value);
         }
 
-        public Visibility EncriptionMenuVisibility
+        public Visibility EncryptionMenuVisibility
         {
             get => _encMenuVisibility; 
             set => SetField(ref _encMenuVisibility, value);
@@ -202,8 +202,8 @@ namespace CloudMounter.Ui.Model
                         logger.Error($"Add '{cloud.Kind}' drive on '{os.Platform}'");
                         return;
                     }
-                    var WindowsEditionIsSeOrLower1909 = os.Version.Major < 10 || (os.Version.Major == 10 && os.Version.Build < 19041);
-                    if (WindowsEditionIsSeOrLower1909)
+                    var isBeforeBuild19041 = os.Version.Major < 10 || (os.Version.Major == 10 && os.Version.Build < 19041);
+                    if (isBeforeBuild19041)
                     {
                         MessageBox.Show(L.Text("msg180"), os.VersionString, MessageBoxButton.OK, MessageBoxImage.Error);
                         logger.Error($"Add '{cloud.Kind}' drive on '{os.VersionString}'");
@@ -273,7 +273,7 @@ namespace CloudMounter.Ui.Model
         public void ConnectionsMenu_SubmenuOpened(object sender, RoutedEventArgs e)
         {
             // Encryption items only appear if Shift is held at the moment a drive submenu opens.
-            EncriptionMenuVisibility = Keyboard.Modifiers == ModifierKeys.Shift 
+            EncryptionMenuVisibility = Keyboard.Modifiers == ModifierKeys.Shift 
                 ? Visibility.Visible 
                 : Visibility.Collapsed;
         }
@@ -299,7 +299,7 @@ namespace CloudMounter.Ui.Model
 
             // C maps to 0 and Z to 23. Any letter outside C–Z gives -1. The indexer then throws,
             // and the exception is caught and logged below.
-            var idx = "CDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(d.Letter.ToUpper());
+            var idx = DriveLetterCache.POSSIBLE_DRIVE_LETTERS.IndexOf(d.Letter.ToUpper());
             try
             {
                 sharedDrives[idx] = d.IsMounted;
@@ -356,7 +356,7 @@ namespace CloudMounter.Ui.Model
             Save();
         }
 
-        public void ToogleSelectedDriveMountState()
+        public void ToggleSelectedDriveMountState()
         {
             ToggleMountState(SelectedDrive);
         }
@@ -369,7 +369,7 @@ namespace CloudMounter.Ui.Model
             try
             {
                 // Creates the 24-slot buffer the shell extension reads under this name.
-                this.sharedDrives = new SharedArray<bool>(SHARED_DRIVES_NAME, "CDEFGHIJKLMNOPQRSTUVWXYZ".Length);
+                this.sharedDrives = new SharedArray<bool>(SHARED_DRIVES_NAME, DriveLetterCache.POSSIBLE_DRIVE_LETTERS.Length);
             }
             catch (IOException ex)
             {
@@ -384,7 +384,7 @@ namespace CloudMounter.Ui.Model
                 // Credentials are loaded before AddDrive, because AddDrive saves immediately.
                 options.LoadCredential();
 
-                var d = AddDrive(options);
+                AddDrive(options);
             }
             // Mount states are restored only after every configured drive has been added.
             if (Settings.Default.AutoMount)
@@ -546,7 +546,7 @@ namespace CloudMounter.Ui.Model
                 {
                     // If the icon fails to load, the error is logged and the button is still
                     // created without an image.
-                    iconImage = new BitmapImage(new Uri(ICloug_Uris.GetBigImage(cloud), UriKind.Absolute));
+                    iconImage = new BitmapImage(new Uri(ICloud_Uris.GetBigImage(cloud), UriKind.Absolute));
                 }
                 catch (Exception ex)
                 {
@@ -661,7 +661,7 @@ namespace CloudMounter.Ui.Model
                     list.Add($"{item.Item1}:{L.Text(item.Item2)}");
                 }
             }
-            var s = list.Count > 0 ? string.Join(";", list.Select(p => p.ToString()).ToArray()) : string.Empty;
+            var s = list.Count > 0 ? string.Join(";", list) : string.Empty;
             return Task.FromResult(s);
         }
 
@@ -695,7 +695,7 @@ namespace CloudMounter.Ui.Model
                     .FirstOrDefault();
             }
 
-            async Task FuncRemove()
+            async Task FuncLock()
             {
                 var drive = Drives.FirstOrDefault(d => d.IsMounted && d.Letter == letter);
                 // The stored folder password is removed before locking, so the next unlock asks
@@ -706,7 +706,7 @@ namespace CloudMounter.Ui.Model
                 analyticsParams["fsType"] = drive?.Options.CloudOptions.GetCloud().Kind;
                 CSAppStatico.Instance.SendEvent("lockEvent", analyticsParams);
 
-                await WithErrorHadling("", L.Text("msg131"), false, async () => { await Task.Run(() => cryptoAPI.Lock(path)).ConfigureAwait(false); });
+                await WithErrorHandling("", L.Text("msg131"), false, async () => { await Task.Run(() => cryptoAPI.Lock(path)).ConfigureAwait(false); });
             }
 
             Func<Task> FuncUnlock = async () =>
@@ -721,7 +721,7 @@ namespace CloudMounter.Ui.Model
 
                     var drive = Drives.FirstOrDefault(d => d.IsMounted && d.Letter == letter);
 
-                    var shouldSaveToPasswordcredential = true;
+                    var shouldSaveToPasswordCredential = true;
 
                     // A stored password skips the dialog. The flag then stays true, so the stored
                     // password is saved again.
@@ -730,24 +730,24 @@ namespace CloudMounter.Ui.Model
                     {
                         var dlg = PasswordDialog.AskPasswordToUnlock(p, path);
 
-                        password = dlg.AskPassword(out shouldSaveToPasswordcredential);
+                        password = dlg.AskPassword(out shouldSaveToPasswordCredential);
                     }
 
                     // A null password means the dialog was cancelled; nothing is unlocked.
                     if (password == null)
                         return;
 
-                    if (shouldSaveToPasswordcredential)
+                    if (shouldSaveToPasswordCredential)
                     {
                         drive.Options.SaveEncryptCredential(path, path, password);
                     }
 
                     var analyticsParams = new Dictionary<string, object>();
                     analyticsParams["fsType"] = drive?.Options.CloudOptions.GetCloud().Kind;
-                    analyticsParams["addKeychain"] = shouldSaveToPasswordcredential;
+                    analyticsParams["addKeychain"] = shouldSaveToPasswordCredential;
                     CSAppStatico.Instance.SendEvent("unlockEvent", analyticsParams);
 
-                    await WithErrorHadling("", caption, false, async () => { await Task.Run(() => cryptoAPI.Unlock(path, password)).ConfigureAwait(false); });
+                    await WithErrorHandling("", caption, false, async () => { await Task.Run(() => cryptoAPI.Unlock(path, password)).ConfigureAwait(false); });
                 }
 
                 catch (InvalidFolderException)
@@ -758,7 +758,7 @@ namespace CloudMounter.Ui.Model
 
             async Task FuncOpenLink()
             {
-                await WithErrorHadling("", "can't open link", false, async () => await Task.Run(OpenWebViewLink));
+                await WithErrorHandling("", "can't open link", false, async () => await Task.Run(OpenWebViewLink));
             }
 
             void OpenWebViewLink()
@@ -779,7 +779,7 @@ namespace CloudMounter.Ui.Model
                 if (Drives.FirstOrDefault(d => d.IsMounted && d.Letter == letter) == null)
                     return;
 
-                // These strings are passed to WithErrorHadling by value before MakePublic runs.
+                // These strings are passed to WithErrorHandling by value before MakePublic runs.
                 // Reassigning them inside MakePublic does not change the error text.
                 var eTitle = L.Text("msg159");
                 var eMessage = L.Text("msg160");
@@ -800,7 +800,7 @@ namespace CloudMounter.Ui.Model
                     }
                 }
 
-                await WithErrorHadling(eTitle, eMessage, true, async () => await Task.Run(MakePublic));
+                await WithErrorHandling(eTitle, eMessage, true, async () => await Task.Run(MakePublic));
             };
 
             Func<Task> FuncPrivate = async () =>
@@ -811,7 +811,7 @@ namespace CloudMounter.Ui.Model
                 var title = L.Text("msg162");
                 var message = L.Text("msg160");
 
-                await WithErrorHadling(title, message, true, async () => await Task.Run(() =>
+                await WithErrorHandling(title, message, true, async () => await Task.Run(() =>
                 {
                     var drive = Drives.FirstOrDefault(d => d.IsMounted && d.Letter == letter);
                     if (drive != null)
@@ -852,7 +852,7 @@ namespace CloudMounter.Ui.Model
                     });
                 }
 
-                await WithErrorHadling(title, message, true, func);
+                await WithErrorHandling(title, message, true, func);
             };
 
             Func<Task> FuncEncrypt = async () =>
@@ -942,7 +942,7 @@ namespace CloudMounter.Ui.Model
             // Errors are logged and reported on the UI thread. When showBalloon is true,
             // errorMessage is a format string whose {0} becomes the inner or outer exception
             // message.
-            async Task WithErrorHadling(string titleError, string errorMessage, bool showBalloon, Func<Task> func)
+            async Task WithErrorHandling(string titleError, string errorMessage, bool showBalloon, Func<Task> func)
             {
                 try
                 {
@@ -999,7 +999,7 @@ namespace CloudMounter.Ui.Model
                 // run yet. ReportProgress therefore runs on the UI thread.
                 var progress = new Progress<Progress>(dialog.ReportProgress);
                 var cancellationToken = dialog.CancellationToken;
-                await WithErrorHadling("", errorMessage, false, async () =>
+                await WithErrorHandling("", errorMessage, false, async () =>
                 {
                     try
                     {
@@ -1067,7 +1067,7 @@ namespace CloudMounter.Ui.Model
                             switch (crypto)
                             {
                                 case Verbs.Crypto.Lock:
-                                    Dispatcher.InvokeAsync(() => FuncRemove());
+                                    Dispatcher.InvokeAsync(() => FuncLock());
                                     break;
 
                                 case Verbs.Crypto.Unlock:

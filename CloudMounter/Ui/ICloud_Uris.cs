@@ -2,7 +2,7 @@ using CloudMounter.Cloud;
 
 namespace CloudMounter.Ui
 {
-    public static class ICloug_Uris
+    public static class ICloud_Uris
     {
         /// <summary>
         /// The image of a cloud kind, a resource named after the kind.

@@ -2,7 +2,7 @@ using System.IO;
 
 namespace CloudMounter.Mounter.Dokan2041
 {
-    internal static class FileShare_ShortString
+    internal static class FileShare_ToShortString
     {
         public static string ToShortString(this FileShare share)
         {

@@ -25,7 +25,7 @@ namespace CloudMounter.Cloud.Local
 
         public BasicOptions BasicOptions => Options;
 
-        public string DirectorySeperator
+        public string DirectorySeparator
             => Path.DirectorySeparatorChar.ToString();
 
         public DriveInfo GetDrive()

@@ -203,13 +203,12 @@ namespace CloudMounter.Mounter.Dokan
                     if (wasEmpty && !file.IsEmpty())
                     {
                         var state = FileCreateState.New;
-                        var ctx = context;
-                        if (!OpenHandles.TryAdd(ctx.Id, ctx))
+                        if (!OpenHandles.TryAdd(context.Id, context))
                         {
                             state = FileCreateState.Retry;
-                            var opened = OpenHandles[ctx.Id];
-                            impl.CloseFile(ctx.CachedFile.Path, ctx.CachedFile.Meta);
-                            file = ctx.CachedFile = opened.CachedFile;
+                            var opened = OpenHandles[context.Id];
+                            impl.CloseFile(context.CachedFile.Path, context.CachedFile.Meta);
+                            file = context.CachedFile = opened.CachedFile;
                         }
                         file.NotifyFileNotEmpty(state);
                     }

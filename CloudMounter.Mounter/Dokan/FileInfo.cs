@@ -14,7 +14,6 @@ namespace CloudMounter.Mounter.Dokan {
         /// identity hash and the process id, so entries line up when scanned.
         /// </summary>
         public string ToLogString() {
-            string spacer = "";
             string[] flags = [
                 info.DeletePending ? "X" : ".",
                 info.IsDirectory ? "D" : "F",
@@ -25,8 +24,7 @@ namespace CloudMounter.Mounter.Dokan {
                 RuntimeHelpers.GetHashCode(info.Context).ToString("x8"),
                 info.ProcessId.ToString().PadLeft(5),
             ];
-            // The spacer is empty, so the fields are joined with nothing between them.
-            return string.Join(spacer, flags);
+            return string.Join("", flags);
         }
     }
 }

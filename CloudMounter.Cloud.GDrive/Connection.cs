@@ -397,7 +397,7 @@ namespace CloudMounter.Cloud.GDrive
         {
             var request = service.Files.Create(new File_
             {
-                MimeType = "application/vnd.google-apps.folder",
+                MimeType = MimeType.DIRECTORY,
                 Name = name,
                 Parents = parent.AsParents(),
             });
@@ -468,7 +468,7 @@ namespace CloudMounter.Cloud.GDrive
         {
             var request = service.Files.Create(new File_
             {
-                MimeType = "application/octet-stream",
+                MimeType = MimeType.BINARY_FILE,
                 Name = name,
                 Parents = parent.AsParents(),
             });
@@ -683,10 +683,10 @@ namespace CloudMounter.Cloud.GDrive
             Entry entry;
             switch ((meta.MimeType ?? "-"))
             {
-                case "application/vnd.google-apps.folder":
+                case MimeType.DIRECTORY:
                     entry = Metafile_ToEntry.ToDirectory(meta);
                     break;
-                case "application/vnd.google-apps.shortcut":
+                case MimeType.SHORTCUT:
                     entry = ToShortcut(meta);
                     break;
                 default:
@@ -705,7 +705,7 @@ namespace CloudMounter.Cloud.GDrive
         {
             var shortcutDetails = meta.ShortcutDetails;
             Entry entry;
-            if (shortcutDetails.TargetMimeType == "application/vnd.google-apps.folder")
+            if (shortcutDetails.TargetMimeType == MimeType.DIRECTORY)
             {
                 try
                 {
@@ -717,12 +717,12 @@ namespace CloudMounter.Cloud.GDrive
                     entry = new DirectoryShortcut(meta.Id, meta.Name).FillTime(meta);
                 }
             }
-            else if (shortcutDetails.TargetMimeType.StartsWith("application/vnd.google-apps."))
+            else if (shortcutDetails.TargetMimeType.StartsWith(MimeType.GAPPS_PREFIX))
             {
                 // Google-native targets become a GoogleDocFile for the target id, with the MIME
                 // tail as the kind, e.g. "application/vnd.google-apps.document" gives "document".
                 return new GoogleDocFile(shortcutDetails.TargetId, meta.Name,
-                    shortcutDetails.TargetMimeType["application/vnd.google-apps.".Length..]).FillTime(meta);
+                    shortcutDetails.TargetMimeType[MimeType.GAPPS_PREFIX.Length..]).FillTime(meta);
             }
             else
             {

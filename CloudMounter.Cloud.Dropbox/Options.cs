@@ -171,11 +171,11 @@ namespace CloudMounter.Cloud.Dropbox
             {
                 using var http = new HttpListener { Prefixes = { LoopbackHost } };
                 var expectedState = Guid.NewGuid().ToString("N");
-                var OAuthFlow = new PKCEOAuthFlow();
+                var oauthFlow = new PKCEOAuthFlow();
 
                 // With offline access the response includes the refresh token kept by
                 // AuthenticateAsync. The state value is checked again in ProcessCodeFlowAsync.
-                var authorizeUri = OAuthFlow.GetAuthorizeUri(
+                var authorizeUri = oauthFlow.GetAuthorizeUri(
                     OAuthResponseType.Code, AppKey, RedirectUri.ToString(), expectedState,
                     true, false, null, false, TokenAccessType.Offline, null, IncludeGrantedScopes.None
                 );
@@ -199,7 +199,7 @@ namespace CloudMounter.Cloud.Dropbox
                 await HandleOAuth2RedirectAsync(http).ConfigureAwait(false);
                 var redirectUri = await HandleJSRedirectAsync(http).ConfigureAwait(false);
 
-                var tokenResult = await OAuthFlow.ProcessCodeFlowAsync(
+                var tokenResult = await oauthFlow.ProcessCodeFlowAsync(
                     redirectUri, AppKey, RedirectUri.ToString(), expectedState
                 ).ConfigureAwait(false);
 

@@ -63,7 +63,7 @@ namespace CloudMounter.Cloud.Local
             _ => throw new ArgumentException()
         };
 
-        internal static System.IO.FileInfo ToInfo(this File @file) => new System.IO.FileInfo(@file.Id);
+        internal static System.IO.FileInfo ToInfo(this File file) => new System.IO.FileInfo(file.Id);
         internal static System.IO.DirectoryInfo ToInfo(this Directory dir) => new System.IO.DirectoryInfo(dir.Id);
     }
 }

@@ -6,7 +6,7 @@ public static class Entry_Name_IsEncrypted
     /// Null means unknown extension, so callers cannot treat it as unencrypted; comparison is
     /// case-sensitive.
     /// </summary>
-    public static bool? GetEncryption(this Entry.Name name)
+    public static bool? IsEncrypted(this Entry.Name name)
     {
         // This older extension marks encrypted files too.
         if (name.ext == ".mountencr")

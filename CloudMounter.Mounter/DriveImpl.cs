@@ -122,7 +122,7 @@ namespace CloudMounter.Mounter
             foreach (var child in children)
             {
                 if (child.GetName() == KEY_FILE) continue;
-                if (crypto is { } c && child is File file && file.name.GetEncryption() == true)
+                if (crypto is { } c && child is File file && file.name.IsEncrypted() == true)
                 {
                     var name = c.Names
                         ? Encoding.UTF8.GetString(Cipher.Decrypt(c.Key, Base64Url.DecodeFromChars(file.name.name)))
@@ -470,7 +470,7 @@ namespace CloudMounter.Mounter
                 unlocked[folder] = (key, verifier.Names);
                 var children = cloud.GetChildren(dir).ToList();
                 var shown = Show(children, folder).ToList();
-                var stored = children.OfType<File>().Where(f => f.name.GetEncryption() == true).ToList();
+                var stored = children.OfType<File>().Where(f => f.name.IsEncrypted() == true).ToList();
                 for (int i = 0; i < stored.Count; i++)
                 {
                     ct.ThrowIfCancellationRequested();

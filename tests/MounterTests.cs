@@ -212,7 +212,7 @@ public class MounterTests : IDisposable
         Assert.Contains(DriveImpl.KEY_FILE, stored);
         Assert.All(stored.Where(n => n != DriveImpl.KEY_FILE), n => Assert.EndsWith(DriveImpl.ENCRYPTED_EXT, n));
         // The oldest extension marks encrypted files too.
-        Assert.True(CloudMounter.Cloud.Entry_Name_IsEncrypted.GetEncryption(new("a", ".mountencr")));
+        Assert.True(CloudMounter.Cloud.Entry_Name_IsEncrypted.IsEncrypted(new("a", ".mountencr")));
         Assert.DoesNotContain(stored, n => n!.Contains("new"));
         Assert.All(stored, n => Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(temp.Path, "safe", n!))));
         Assert.Equal(new Dictionary<string, long> { ["old.txt"] = 6, ["new.txt"] = 11 }, List(@"\safe"));
